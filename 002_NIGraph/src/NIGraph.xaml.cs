@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace NIGraph
+{
+    public partial class NIGraph : UserControl
+    {
+    }
+}

@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+namespace ScpiUtils
+{
+    public enum ScpiCommandType
+    {
+        Getter,
+        Setter,
+        SequenceOfCommands
+    }
+
+    public class ScpiCommand
+    {
+        private readonly string command;
+        public ScpiCommand(string command)
+        {
+            // Line breaks, with any blank lines and a leading colon after them, become ";:" so a
+            // multi-line input reads as a sequence; Trim then drops leading and trailing
+            // separators.
+            command = Trim((BlankLinePattern.Replace(command, ";:")));
+            // Any character above 0x7F makes the whole command invalid; an empty string passes.
+            if (!ValidCommandPattern.IsMatch(command))
+            {
+                throw new InvalidScpiCommandException();
+            }
+            // Only a ";:" separator (spaces allowed between) marks a sequence; a bare ";" does
+            // not, so "A;B" is parsed as one setter.
+            if (SplitPattern.IsMatch(command))
+            {
+                Name = null;
+                Argument = null;
+                Type = ScpiCommandType.SequenceOfCommands;
+            }
+            else
+            {
+                var sp = command.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                switch (sp.Length)
+                {
+                    // Whitespace-only input leaves Name and Argument null and Type at its default,
+                    // Getter.
+                    case 0:
+                        this.command = command;
+                        return;
+                    case 1:
+                        {
+                            break;
+                        }
+                    // Everything after the first word becomes the argument, rejoined with single
+                    // spaces, so "VOLT  1,  2" gives "1, 2".
+                    default:
+                        {
+                            var spl = new List<string>(sp);
+                            spl.RemoveAt(0);
+                            Argument = string.Join(" ", spl);
+                            break;
+                        }
+                }
+                // Only the trailing "?" marks a getter; "MEAS?" gives Name "MEAS" and Type Getter.
+                Name = sp[0].TrimEnd("?".ToCharArray());
+                Type = sp[0].EndsWith("?") ? ScpiCommandType.Getter : ScpiCommandType.Setter;
+            }
+            this.command = command;
+        }
+
+        public string Name { get; private set; }
+
+        public string Argument { get; private set; }
+
+        public ScpiCommandType Type { get; private set; }
+
+        public static implicit operator string(ScpiCommand command)
+        {
+            if (command == null)
+            {
+                return null;
+            }
+            return command.ToString();
+        }
+
+        public static implicit operator ScpiCommand(string command)
+        {
+            if (command == null)
+            {
+                return null;
+            }
+            return new ScpiCommand(command);
+        }
+
+        public static ScpiCommand operator +(ScpiCommand c1, ScpiCommand c2)
+        {
+            return c1.Join(c2);
+        }
+
+        private static readonly Regex BlankLinePattern = new Regex(@"(?:\r?\n|\r)+\s*(?:\s+(?:\r?\n|\r))*:?", RegexOptions.Compiled | RegexOptions.Multiline);
+        private static readonly Regex SplitPattern = new Regex(@"; *:", RegexOptions.Compiled);
+        private static readonly Regex AbbreviatePattern = new Regex(@"[a-z]", RegexOptions.Compiled);
+        private static readonly Regex ValidCommandPattern = new Regex(@"^[\x00-\x7F]*$", RegexOptions.Compiled);
+
+        public static string Trim(string command)
+        {
+            // Leading colons and spaces are removed after the full trim, so ":SYST:ERR?;" becomes
+            // "SYST:ERR?".
+            return command.Trim(';', ':', ' ', '\n').TrimStart(':', ' ');
+        }
+
+        public static ScpiCommand Join(params ScpiCommand[] commands)
+        {
+            return string.Join(";:", commands);
+        }
+
+        public static ScpiCommand[] Split(ScpiCommand command)
+        {
+            var list = new List<ScpiCommand>();
+            foreach (var multiCommand in SplitPattern.Split(command))
+            {
+                var prefix = "";
+                foreach (var simpleCommand in multiCommand.Trim().Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries))
+                {
+                    // Each part gets the header path of the parts before it, so "SOUR:VOLT 1;CURR
+                    // 2" yields ":SOUR:VOLT 1" and ":SOUR:CURR 2".
+                    list.Add(prefix + ":" + simpleCommand);
+                    if (simpleCommand.Contains(":"))
+                    {
+                        prefix += ":" + simpleCommand.Substring(0, simpleCommand.LastIndexOf(':'));
+                    }
+                }
+            }
+            return list.ToArray();
+        }
+
+        public static ScpiCommand Reduce(ScpiCommand command)
+        {
+            string prefix = "";
+            var msg = new List<string>();
+            var list = new List<ScpiCommand>();
+            foreach (var subcommand in command.Split())
+            {
+                var cmd = (string)subcommand;
+                // p is the path up to and including the last colon; while it extends the previous
+                // path, the part is shortened and chained with ";".
+                var p = cmd.ToString().Substring(0, cmd.LastIndexOf(':') + 1);
+                if (p.StartsWith(prefix))
+                {
+                    msg.Add(cmd.Remove(0, prefix.Length));
+                }
+                else
+                {
+                    // A changed path starts a new group; the first group may be empty.
+                    list.Add(string.Join(";", msg));
+                    msg = new List<string> { cmd };
+                }
+                prefix = p;
+            }
+            list.Add(string.Join(";", msg));
+            return Join(list.ToArray());
+        }
+
+        public static ScpiCommand Abbreviate(ScpiCommand cmd)
+        {
+            // Deletes every lowercase letter, so "MEASure:VOLTage?" becomes "MEAS:VOLT?"; the
+            // result is parsed again.
+            return new ScpiCommand(AbbreviatePattern.Replace(cmd.command, ""));
+        }
+
+        public ScpiCommand Join(ScpiCommand command)
+        {
+            return Join(new ScpiCommand[] { this, command });
+        }
+
+        public ScpiCommand[] Split()
+        {
+            return Split(this);
+        }
+
+        public ScpiCommand Reduce()
+        {
+            return Reduce(this);
+        }
+
+        public ScpiCommand Abbreviate()
+        {
+            return Abbreviate(this);
+        }
+
+        public override string ToString()
+        {
+            return command;
+        }
+    }
+}

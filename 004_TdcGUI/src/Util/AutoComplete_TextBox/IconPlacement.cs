@@ -1,0 +1,8 @@
+namespace Util.AutoComplete_TextBox
+{
+    public enum IconPlacement
+    {
+        Left,
+        Right
+    }
+}

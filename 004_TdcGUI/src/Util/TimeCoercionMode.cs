@@ -1,0 +1,11 @@
+namespace Util
+{
+    public enum TimeCoercionMode
+    {
+        None,
+        ToNext,
+        ToNearest,
+        ToLower,
+        ToUpper
+    }
+}
