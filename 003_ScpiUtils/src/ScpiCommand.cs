@@ -97,6 +97,7 @@ namespace ScpiUtils
         private static readonly Regex BlankLinePattern = new Regex(@"(?:\r?\n|\r)+\s*(?:\s+(?:\r?\n|\r))*:?", RegexOptions.Compiled | RegexOptions.Multiline);
         private static readonly Regex SplitPattern = new Regex(@"; *:", RegexOptions.Compiled);
         private static readonly Regex AbbreviatePattern = new Regex(@"[a-z]", RegexOptions.Compiled);
+        private static readonly Regex HeaderPattern = new Regex(@"(?<=^|;)\s*[^\s;]+", RegexOptions.Compiled);
         private static readonly Regex ValidCommandPattern = new Regex(@"^[\x00-\x7F]*$", RegexOptions.Compiled);
 
         public static string Trim(string command)
@@ -108,7 +109,7 @@ namespace ScpiUtils
 
         public static ScpiCommand Join(params ScpiCommand[] commands)
         {
-            return string.Join(";:", commands);
+            return string.Join<ScpiCommand>(";:", commands);
         }
 
         public static ScpiCommand[] Split(ScpiCommand command)
@@ -160,9 +161,9 @@ namespace ScpiUtils
 
         public static ScpiCommand Abbreviate(ScpiCommand cmd)
         {
-            // Deletes every lowercase letter, so "MEASure:VOLTage?" becomes "MEAS:VOLT?"; the
-            // result is parsed again.
-            return new ScpiCommand(AbbreviatePattern.Replace(cmd.command, ""));
+            // Deletes the lowercase letters of each header, so "MEASure:VOLTage? 1e-9" becomes
+            // "MEAS:VOLT? 1e-9"; arguments are kept. The result is parsed again.
+            return new ScpiCommand(HeaderPattern.Replace(cmd.command, header => AbbreviatePattern.Replace(header.Value, "")));
         }
 
         public ScpiCommand Join(ScpiCommand command)
