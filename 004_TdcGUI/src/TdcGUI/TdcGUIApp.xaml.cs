@@ -1,4 +1,3 @@
-using Elvis.Elv3;
 using System;
 using System.Configuration;
 using System.IO;
