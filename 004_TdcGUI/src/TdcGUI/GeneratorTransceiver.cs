@@ -29,9 +29,9 @@ namespace TdcGUI
             // The list lets EventHandler and IsActive be set on every child in one pass.
             transceivers = new List<IBaseTransceiver>
             {
-                ClockTransceiver = new SPulseTransceiver(number),
-                SPulseTransceiver = new SPulseTransceiver(number),
-                MPulseTransceiver = new MPulseTransceiver(number)
+                (ClockTransceiver = new SPulseTransceiver(number)),
+                (SPulseTransceiver = new SPulseTransceiver(number)),
+                (MPulseTransceiver = new MPulseTransceiver(number))
             };
 
             IsActive = true;

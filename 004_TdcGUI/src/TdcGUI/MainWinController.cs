@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using NLog;
-using TdcGUI.src.Util;
+using Util;
 
 namespace TdcGUI
 {
@@ -94,16 +94,16 @@ namespace TdcGUI
             {
                 //Order of the following calls to ChannelsConfigController is
                 //    important!!!
-                ConnectionController = new ConnectionController(),
-                ChannelConfigController = new ChannelConfigController(),
-                HistogramSettingsController = new HistogramSettingsController(),
-                SavingOptionController = new SavingOptionsController(),
-                AcquisitionController = new AcquisitionController(),
-                StartStopHistogramController = new StartStopHistogramController(),
-                CoincidenceHistogramController = new CoincidenceHistogramController(),
-                CoincidenceCounterController = new CoincidenceCounterController(),
-                MenuController = new MenuController(),
-                DelayPatternGeneratorController = new DelayPatternGeneratorController()
+                (ConnectionController = new ConnectionController()),
+                (ChannelConfigController = new ChannelConfigController()),
+                (HistogramSettingsController = new HistogramSettingsController()),
+                (SavingOptionController = new SavingOptionsController()),
+                (AcquisitionController = new AcquisitionController()),
+                (StartStopHistogramController = new StartStopHistogramController()),
+                (CoincidenceHistogramController = new CoincidenceHistogramController()),
+                (CoincidenceCounterController = new CoincidenceCounterController()),
+                (MenuController = new MenuController()),
+                (DelayPatternGeneratorController = new DelayPatternGeneratorController())
             };
 
             IsActive = true;
