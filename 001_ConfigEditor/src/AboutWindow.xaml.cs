@@ -49,9 +49,8 @@ namespace ConfigEditor
         }
         private void Label_Hyperlink_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            // The label text goes straight to Process.Start, so it must be a URL or path the shell
-            // can open.
-            System.Diagnostics.Process.Start((sender as Label).Content.ToString());
+            // The label text is opened by the shell, so it must be a URL or path the shell can open.
+            System.Diagnostics.Process.Start(new ProcessStartInfo((sender as Label).Content.ToString()) { UseShellExecute = true });
         }
     }
 }

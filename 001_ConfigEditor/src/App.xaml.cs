@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Reflection;
 using System.Windows;
-using Elvis;
+using Util;
 using Elvis.Scpi;
 using NLog;
 using NLog.Config;
@@ -90,7 +90,7 @@ namespace ConfigEditor
 			// One communicator is shared by the main and connection windows, so both see the same
 			// connection state.
 			var scpiCommunicator = new Communicator();
-			var deviceVersionChecker = new VersionChecker();
+			var deviceVersionChecker = new Elvis.VersionChecker();
 
 			deviceVersionChecker.ValidDeviceVersions.AddRange(ApplicationConfiguration.ValidDeviceVersions);
 

@@ -1,4 +1,3 @@
-using NationalInstruments.Dco.Common;
 using ScpiUtils;
 using System;
 using System.Collections.Generic;

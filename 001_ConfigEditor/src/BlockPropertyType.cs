@@ -1,6 +1,5 @@
 using System.Windows;
 using ScpiUtils;
-using System.Windows.Controls;
 using System.Windows.Markup;
 
 namespace ConfigEditor

@@ -7,7 +7,6 @@ using System.Diagnostics.Contracts;
 using Elvis.Scpi;
 using Elvis.Zmq;
 using ScpiUtils;
-using NationalInstruments.Controls.Graphs;
 
 namespace ConfigEditor
 {
@@ -92,7 +91,7 @@ namespace ConfigEditor
             foreach (var stateCommand in stateCommands)
             {
                 if (CommandNameFilter.IsMatch(stateCommand.Name) ||
-                    stateCommand.Type != ScpiCommandType.Write ||
+                    stateCommand.Type != ScpiCommandType.Setter ||
                     stateCommand.Argument == null)
                     continue;
 
@@ -130,10 +129,10 @@ namespace ConfigEditor
                 {
                     switch (helpCommand.Type)
                     {
-                        case ScpiCommandType.Read:
+                        case ScpiCommandType.Getter:
                             newType = BlockPropertyType.ReadOnly;
                             break;
-                        case ScpiCommandType.Write:
+                        case ScpiCommandType.Setter:
                             newType = BlockPropertyType.WriteOnly;
                             break;
                         default:
@@ -147,14 +146,14 @@ namespace ConfigEditor
                     properties[helpCommand.Name] = property;
                     registeredProperties.Add(helpCommand.Name);
                 } 
-                else if (property.Type == BlockPropertyType.WriteOnly && helpCommand.Type == ScpiCommandType.Read ||
-                         property.Type == BlockPropertyType.ReadOnly && helpCommand.Type == ScpiCommandType.Write)
+                else if (property.Type == BlockPropertyType.WriteOnly && helpCommand.Type == ScpiCommandType.Getter ||
+                         property.Type == BlockPropertyType.ReadOnly && helpCommand.Type == ScpiCommandType.Setter)
                 {
                     property.Type = BlockPropertyType.ReadWrite;
                 }
                 // Each distinct write argument for a name adds one choice. For example, two help
                 // lines with arguments AUTO and MAN give the choices AUTO and MAN.
-                if (helpCommand.Type == ScpiCommandType.Write && !string.IsNullOrEmpty(helpCommand.Argument))
+                if (helpCommand.Type == ScpiCommandType.Setter && !string.IsNullOrEmpty(helpCommand.Argument))
                 {
                     if (property.Choices == null)
                         property.Choices = new List<string>();

@@ -1,4 +1,3 @@
-using Elvis.ViewModels;
 using ScpiUtils;
 using Syncfusion.UI.Xaml.Diagram;
 using System;
@@ -149,7 +148,7 @@ namespace ConfigEditor {
     }
 
     /// <summary>
-    /// Only ABSOLUTE properties contribute, each as an abbreviated "name value" command appended in
+    /// Only ReadWrite properties contribute, each as an abbreviated "name value" command appended in
     /// dictionary enumeration order. Properties of unknown blocks are included because this reads
     /// the raw configuration, not the blocks. An empty configuration yields an empty command.
     /// </summary>
@@ -159,7 +158,7 @@ namespace ConfigEditor {
 
         foreach (var blockProperties in BlocksProperties.Values) {
           foreach (var property in blockProperties) {
-            if (property.Type == BlockPropertyType.ABSOLUTE) {
+            if (property.Type == BlockPropertyType.ReadWrite) {
               state += ScpiCommand.Abbreviate((ScpiCommand)(property.Name + " " + property.Value));
             }
           }

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
+using Util;
 
 namespace ConfigEditor
 {   
@@ -10,10 +11,10 @@ namespace ConfigEditor
     /// </summary>
     public partial class ConnectionWindow : Window
     {
-        private Elvis.ApplicationConfiguration applicationConfigManager;
+        private ApplicationConfiguration applicationConfigManager;
 		private Elvis.Scpi.Communicator scpiCommunicator;
 
-		public Elvis.ApplicationConfiguration ApplicationConfiguration
+		public ApplicationConfiguration ApplicationConfiguration
 		{
 			get
 			{

@@ -83,8 +83,8 @@ namespace ConfigEditor
 
 			if (groupBlockNames.All(name => name == blockName))
 			{
-				groupName = group.First().Name == blockName ?
-					blockName :                    // The first block name equals the other, then it could be a global variable.
+				groupName = group.First().BlockName == blockName ?
+					blockName :                    // No digits were trimmed, e.g. a global property: the name is kept as it is.
 					blockName + '#';
 			}
 			return groupName + group.First().Name.Remove(0, group.First().BlockName.Length);

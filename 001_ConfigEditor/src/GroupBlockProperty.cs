@@ -57,7 +57,7 @@ namespace ConfigEditor
 
 		public override string Read(Func<string, string> reader)
 		{
-			var options = group.Select(block => block.Write(reader)).ToList();
+			var options = group.Select(block => block.Read(reader)).ToList();
 
 			string reference = options[0];
 			if (options.All(a => a == reference))

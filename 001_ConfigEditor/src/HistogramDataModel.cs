@@ -69,9 +69,8 @@ namespace ConfigEditor
 
 			for (int i = 0; i < bins.Length; i++)
 			{
-				// bwid / 2 is integer division. With min=100 and bwid=10, i=0 gives 100 and i=1
-				// gives 110. With bwid=5, i=0 gives 100+2.5-2 = 100.5.
-				centerVal[i] = min + ((i + 0.5) * bwid) - (bwid / 2);
+				// With min=100 and bwid=10, i=0 gives 100 and i=1 gives 110; with bwid=5, i=0 gives 100.
+				centerVal[i] = min + ((i + 0.5) * bwid) - (bwid / 2.0);
 			}
 
 			// The extra point sits one width past the last bin, which closes the final step.

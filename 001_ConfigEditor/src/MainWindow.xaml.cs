@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
+using Util;
 
 namespace ConfigEditor
 {
@@ -40,7 +41,7 @@ namespace ConfigEditor
         public HistogramsWindow HistogramsWindow { get; set; }
         public ConnectionWindow ConnectionWindow { get; set; }
         public AboutWindow AboutWindow { get; set; }
-        public Elvis.ApplicationConfiguration ApplicationConfiguration { get; set; }
+        public ApplicationConfiguration ApplicationConfiguration { get; set; }
 
         readonly ConfigurationCollector configCollector = new ConfigurationCollector();
         private string baseTitle;
@@ -131,10 +132,10 @@ namespace ConfigEditor
 
                     // Refresh configuration from the device
                     configCollector.RefreshFromHost(ScpiCommunicator);
-                    UpdateCurrentBlockProperty();
                     // The chained assignment gives the histogram window and the configuration view
                     // the same collection from the collector.
                     HistogramsWindow.BlocksProperties = configView.BlocksProperties = configCollector.BlocksProperties;
+                    UpdateCurrentBlockProperty();
                 }
             });
         }
@@ -146,7 +147,7 @@ namespace ConfigEditor
 
         private void SaveConfiguration()
         {
-            if (configView.State == null)
+            if (string.IsNullOrEmpty(configView.State))
             {
                 MessageBox.Show("No current SCPI configuration loaded.");
                 return;
@@ -214,7 +215,7 @@ namespace ConfigEditor
             string formatted = "";
             foreach (var blockState in blockStates)
             {
-                formatted += blockState.Reduce()+"\n";
+                formatted += blockState.Reduce().ToString() + "\n";
             }
             return formatted;
         }

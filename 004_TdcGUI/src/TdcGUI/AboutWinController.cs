@@ -72,7 +72,7 @@ namespace TdcGUI
             return;
          }
          // Opens the label's text as a URL with the default handler.
-         System.Diagnostics.Process.Start((sender as Label).Content.ToString());
+         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo((sender as Label).Content.ToString()) { UseShellExecute = true });
       }
 
       private void AddEvents()

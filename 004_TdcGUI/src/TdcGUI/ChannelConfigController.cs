@@ -9,7 +9,7 @@ using NationalInstruments.Controls;
 using NLog;
 using NationalInstruments.Controls.Booleans;
 
-using TdcGUI.Util;
+using Util;
 
 namespace TdcGUI
 {

@@ -107,7 +107,7 @@ namespace TdcGUI
             sb.AppendLine(base.ToString());
             sb.AppendLine("[IsCoincidenceDisplayed: ");
             foreach (KeyValuePair<Counter, bool?> kvp in IsCounterDisplayed)
-                sb.AppendLine(kvp.Key.GetDescription() + ": " + kvp.Value.NullableObjToString());
+                sb.AppendLine(kvp.Key.GetDescription() + ": " + kvp.Value.NullableStructToString());
 
             sb.AppendLine("]");
             sb.AppendLine(string.Format("[CoinicidenceWindow: {0}]", CoinicidenceWindow));

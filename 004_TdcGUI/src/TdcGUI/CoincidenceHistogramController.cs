@@ -210,6 +210,15 @@ namespace TdcGUI
             IsActive = tempIsActive;
         }
 
+        private void ComboBox_unitOnX_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (!IsActive)
+                return;
+            string unit = ((sender as ComboBox).SelectedItem as FrameworkElement).Tag.ToString();
+            MainWin.MainWinDataModel.CoincidenceHistogramData.UnitOnX = unit.GetValueFromDescription<TimeUnit>();
+            MainWin.WriteStrToStatBar($"Unit on X changed to {unit}", StatusBarBehavior.Fade);
+        }
+
         /// <summary>
         /// Update layout. Activate only available channels
         /// for each coincidence imput choices.

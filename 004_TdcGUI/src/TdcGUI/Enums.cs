@@ -31,9 +31,6 @@ namespace TdcGUI
         Giga
     }
 
-    public enum ResolutionMode 
-    { HIGH, LOW }
-
     /// <summary>
     /// Null is the unset value, so the first real mode has ordinal one.
     /// </summary>

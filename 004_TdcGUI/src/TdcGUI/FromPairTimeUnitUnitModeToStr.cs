@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows.Data;
 using TdcGUI;
-using TdcGUI.Util;
+using Util;
 
 namespace TdcGUI
 {

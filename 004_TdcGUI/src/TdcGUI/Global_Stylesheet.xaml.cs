@@ -20,7 +20,7 @@ namespace TdcGUI
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
             // Opens the link in the default shell handler.
-            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri));
+            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
 
             // Marks the navigation as handled so the hyperlink does not also try to navigate
             // itself.

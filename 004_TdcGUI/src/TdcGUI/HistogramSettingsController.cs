@@ -8,7 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.ComponentModel;
-using TdcGUI.Util;
+using Util;
 
 namespace TdcGUI {
     public class HistogramSettingsController : IBaseController {

@@ -14,7 +14,7 @@ namespace TdcGUI
         void               PushAll();
         void               PullAll();
 
-        ScpiEventManager.EventHandler     EventHandler    { set; }
+        Util.ScpiEventManager.EventHandler EventHandler  { set; }
 
         /// <summary>
         /// Returns the command names this transceiver sends, used to check them against licensing.

@@ -38,7 +38,7 @@ namespace TdcGUI
         {
             // Only applies with an internal trigger: the whole burst, pulse period times pulse
             // count, must fit inside one period.
-            get { return (Trigger.Mode == TriggerMode.INTERNAL && PulsePeriod * PulseNumber > Period); }
+            get { return (Trigger.Mode == TriggerMode.INT && PulsePeriod * PulseNumber > Period); }
         }
     }
 }

@@ -11,6 +11,7 @@ using NLog.Layouts;
 using System.IO;
 using TdcGUI;
 using System.Runtime.Serialization;
+using Util;
 
 namespace TdcGUI
 {

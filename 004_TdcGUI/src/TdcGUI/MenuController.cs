@@ -1,6 +1,5 @@
 using NLog;
 using System.IO;
-using System.Reflection;
 using System.Windows;
 
 namespace TdcGUI
@@ -180,7 +179,7 @@ namespace TdcGUI
         /// </summary>
         private void MenuItem_newWindow_Click(object sender, RoutedEventArgs e)
         {
-            ExternalService.Start(Assembly.GetEntryAssembly().Location, "", (Logger)null, false);
+            ExternalService.Start(System.Environment.ProcessPath, "", (Logger)null, false);
         }
 
         private void AddEvents()

@@ -280,7 +280,7 @@ namespace TdcGUI
                 Dictionary<string, string> eventParameters = new Dictionary<string, string> { { EventsDescription.ParamBlockNumber, channel.ToString() } };
                 involvedCommands.UnionWith(EventHandler.EventsCommands(eventParameters, "GUI_Clear_Raw_Errors", "GUI_Acqu_StartRaw"));
             }
-            involvedCommands.UnionWith(EventHandler.EventsCommands(eventParameters: null, commandNames: new string[] { "GUI_Acqu_StopRaw", "GUI_Acqu_Raw_LowresConfig", "GUI_Acqu_Raw_HiresConfig" }));
+            involvedCommands.UnionWith(EventHandler.EventsCommands(args: null, eventsNames: new string[] { "GUI_Acqu_StopRaw", "GUI_Acqu_Raw_LowresConfig", "GUI_Acqu_Raw_HiresConfig" }));
             return involvedCommands.ToArray();
         }
     }

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
-using TdcGUI.Util;
+using Util;
 
 namespace TdcGUI
 {

@@ -4,7 +4,7 @@ namespace TdcGUI
 {
     public class ScpiCommunicator : Elvis.Scpi.Communicator
     {
-        public SCPI_Logger.LogContainer LogContainer { get; set; }
+        public Util.SCPI_Logger.LogContainer LogContainer { get; set; }
 
         /// <summary>
         /// This hides the base SendCommand rather than overriding it, so calls through the base

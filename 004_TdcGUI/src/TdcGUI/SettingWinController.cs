@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using TdcGUI;
-using TdcGUI.Util;
+using Util;
 
 namespace TdcGUI
 {

@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using NationalInstruments.Controls;
 using NationalInstruments.Controls.Rendering;
 using NLog;
-using TdcGUI.Util;
+using Util;
 
 namespace TdcGUI
 {
@@ -209,9 +209,9 @@ namespace TdcGUI
                 MainWin.WriteStrToStatBar($@"Start/Stop {i + 1} between {startName} and {stopName}",
                     StatusBarBehavior.Fade);
 
-            // Links go to the device only while acquisition is idle; otherwise the new pair is
-            // only stored in the data model.
-            if (MainWin.AcquTimer.Context.State == AcquisitionState.Idle)
+            // Links are pushed to the device only while this mode is the active acquisition state;
+            // otherwise the new pair is only stored in the data model.
+            if (MainWin.AcquTimer.Context.State == AcquisitionContextState.StartStopHistogram)
             {
                 MainWin.MainWinTransceiver.StartStopHistogramAcquisitionTransceiver.PushLinks(i,
                     MainWin.MainWinTransceiver.RawAcquisitionTransceiver);
@@ -220,6 +220,14 @@ namespace TdcGUI
             // Rebuilds both lists from the stored channels, so each ComboBox shows only the
             // choices valid for the new pair.
             UpdateStartStopAvailableChannels(i);
+        }
+
+        private void ComboBox_unitOnX_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (!IsActive) return;
+            string unit = ((sender as ComboBox).SelectedItem as FrameworkElement).Tag.ToString();
+            MainWin.MainWinDataModel.StartStopHistogramData.UnitOnX = unit.GetValueFromDescription<TimeUnit>();
+            MainWin.WriteStrToStatBar($@"Unit on X changed to {unit}", StatusBarBehavior.Fade);
         }
 
         public void UpdateLayout()

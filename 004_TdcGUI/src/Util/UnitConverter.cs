@@ -62,10 +62,11 @@ namespace Util
 			foreach (var unit in units)
 			{
 				double converted = time.TimeValueToAnotherUnit(unit);
+				// A starting value not above 1 (0.5 ms) gives way to any converted value above 1.
 				// A negative starting value is replaced by any larger converted value, so the
 				// first unit yielding a positive result then starts the search for the smallest
 				// value above 1.
-				if ((converted > 1 && converted < bestValue) || (bestValue < 0 && converted > bestValue))
+				if ((converted > 1 && (converted < bestValue || bestValue <= 1)) || (bestValue < 0 && converted > bestValue))
 				{
 					bestValue = converted;
 					bestUnit = unit;
@@ -167,7 +168,7 @@ namespace Util
 	/// <summary>
 	/// Class for some useful functions for trasforming strings
 	/// </summary>
-	public static class UtilFunctions
+	public static partial class UtilFunctions
 	{
 		/// <summary>
 		/// To return a substring where Nullable.ToString() return "NULL".(for writing a nullable field into a string)
@@ -176,7 +177,7 @@ namespace Util
 		/// for meaning of T see in https://learn.microsoft.com/en-us/dotnet/csharp/programming-guide/generics/generic-type-parameters</typeparam>
 		/// <param name="input">Nullable value.</param>
 		/// <returns>A string including input value as a string (using ToString) or "NULL"</returns>
-		public static string NullableStructToString<T>(Nullable<T> input) where T : struct
+		public static string NullableStructToString<T>(this Nullable<T> input) where T : struct
 		{
 			if(input.HasValue)
 			{
@@ -211,7 +212,7 @@ namespace Util
 		/// </summary>
 		/// <param name="stat"> a boolean status </param>
 		/// <returns>if stat is true "enabled" else "disabled"</returns>
-		public static string StatusToString(bool stat)
+		public static string StatusToString(this bool stat)
 		{
 			if(stat)
                 return "enabled";
@@ -226,7 +227,7 @@ namespace Util
 		/// <typeparam name="T">The enumeration type</typeparam>
 		/// <param name="description">The description.</param>
 		/// <returns>The enumeration element for the corresponding description</returns>
-		public static T GetValueFromDescription<T>(string description)
+		public static T GetValueFromDescription<T>(this string description)
 		{
 			foreach( var field in typeof(T).GetFields())
 			{
@@ -249,7 +250,7 @@ namespace Util
 			throw new UtilException("Description not found");
 		}
 
-		public static string GetDescription<T>(T enumerationValue) where T : struct
+		public static string GetDescription<T>(this T enumerationValue) where T : struct
 		{
 			// Falls back to ToString when the value has no named member or no Description.
 			System.Reflection.MemberInfo[] memberInfo = enumerationValue.GetType().GetMember(enumerationValue.ToString());
@@ -260,19 +261,6 @@ namespace Util
 				        return ((System.ComponentModel.DescriptionAttribute)customAttributes[0]).Description;
 			}
 			return enumerationValue.ToString();
-		}
-
-		//Return the inedex of combobox.item that has the specified tag
-		//if there isn't any it return -1
-		public static int SearchComboBoxByTag(System.Windows.Controls.ComboBox comboBox, string tag)
-		{
-			for (int i = 0; i < comboBox.Items.Count; i++)
-			{
-				// Every item must be a FrameworkElement with a non-null Tag.
-				if((comboBox.Items[i] as System.Windows.FrameworkElement).Tag.ToString() == tag)
-					return i;
-			}
-			return -1;
 		}
 
 		/// <summary>
@@ -355,95 +343,6 @@ namespace Util
 			}
 			return path;
 		}
-
-
-		/// <summary>
-		/// brushName must be a name registered in the scope of control, or Begin cannot resolve the
-		/// target.
-		/// </summary>
-		public static void AnimateOpacityErrorBrush(System.Windows.Controls.Control control, string brushName, double seconds, double endOpacity=0)
-		{
-
-
-			System.Windows.Media.Animation.DoubleAnimation myDoubleAnimation =
-				new System.Windows.Media.Animation.DoubleAnimation();
-			myDoubleAnimation.From = 1;
-			myDoubleAnimation.To = endOpacity;
-			myDoubleAnimation.Duration = new System.Windows.Duration(TimeSpan.FromSeconds(seconds));
-			System.Windows.Media.Animation.Storyboard.SetTargetName(myDoubleAnimation, brushName);
-			System.Windows.Media.Animation.Storyboard.SetTargetProperty(
-
-					myDoubleAnimation,
-					new System.Windows.PropertyPath(System.Windows.Media.SolidColorBrush.OpacityProperty)
-					);
-			System.Windows.Media.Animation.Storyboard myStoryboard =
-				 new System.Windows.Media.Animation.Storyboard();
-			myStoryboard.Children.Add(myDoubleAnimation);
-
-			myStoryboard.Begin(control);
-
-
-
-
-
-
-		}
-
-
-		/// <summary>
-		/// Fill a combobox and select the element
-		/// </summary>
-		public static void FillAndSelectComboBox<T>(System.Windows.Controls.ComboBox combobox, IDictionary<T, string> itemsLabels, T selection)
-		{
-			combobox.Items.Clear();
-			foreach (var label in itemsLabels.Values)
-			{
-				var item = new System.Windows.Controls.Label { Content = label };
-				combobox.Items.Add(item);
-				// Selects every item whose label equals the selection label, so with duplicate
-				// labels the last one stays selected.
-				if(itemsLabels.ContainsKey(selection) && itemsLabels[selection]==label)
-				{
-					combobox.SelectedItem = item;
-				}
-			}
-		}
-
-		public static void FillAndSelectComboBox<T>(System.Windows.Controls.ComboBox combobox, IEnumerable<T> values, T selection) where T : struct
-		{
-			combobox.Items.Clear();
-			foreach (var value in values)
-			{
-				var item = new System.Windows.Controls.Label { Content = GetDescription(value) };
-				combobox.Items.Add(item);
-				// Nothing is selected when selection is not in values.
-				if (value.Equals(selection))
-				{
-					combobox.SelectedItem = item;
-				}
-			}
-		}
-
-		/// <summary>
-		/// Get the value corresponding to the selected element of a combobox
-		/// </summary>
-
-		public static T ComboBoxSelectionValue<T>(System.Windows.Controls.ComboBox combobox, IDictionary<T, string> itemsLabels)
-		{
-			// Throws if nothing is selected or the selection is not a Label.
-			var selectedLabel = (combobox.SelectedValue as System.Windows.Controls.Label).Content.ToString();
-			// Throws if no entry has the label; with duplicate labels the first key wins.
-			return itemsLabels.First(x => x.Value == selectedLabel).Key;
-		}
-
-		public static T ComboBoxSelectionValue<T>(System.Windows.Controls.ComboBox combobox, IEnumerable<T> itemsLabels) where T : struct
-		{
-			var selectedLabel = (combobox.SelectedValue as System.Windows.Controls.Label).Content.ToString();
-			// Matching uses GetDescription, so it agrees with the labels written by
-			// FillAndSelectComboBox.
-			return itemsLabels.First(x => GetDescription<T>(x) == selectedLabel);
-		}
-
 
 	}
 }

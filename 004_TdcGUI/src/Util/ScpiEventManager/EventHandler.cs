@@ -56,7 +56,7 @@ namespace Util.ScpiEventManager
       eventList.Remove(eventId);
     }
 
-    public ArrayList TriggerEvent(string eventId, Dictionary<string, string> parameters = null, bool muteScpiLogger = false)
+    public ArrayList TriggerEvent(string eventId, Dictionary<string, string> args = null, bool muteScpiLogger = false)
     {
       // An unknown id yields null, not an empty list.
       if (!eventList.ContainsKey(eventId)) return null;
@@ -68,7 +68,7 @@ namespace Util.ScpiEventManager
         // unknown-type branch.
         if (e.GetType() == typeof(ActionScpi))
         {
-          var response = (e as ActionScpi).FireAndParse(muteScpiLogger, parameters, scpiCommunicator);
+          var response = (e as ActionScpi).FireAndParse(muteScpiLogger, args, scpiCommunicator);
 
           //we dont want empty strings stored, they are useless
           if (!response.GetType().Equals(typeof(string)))
@@ -86,7 +86,7 @@ namespace Util.ScpiEventManager
         {
           // The sub-action's Fire(null) gives the nested event id. The same parameters dictionary
           // is passed down to the nested event.
-          var results2 = TriggerEvent(e.Fire(null), parameters, muteScpiLogger);
+          var results2 = TriggerEvent(e.Fire(null), args, muteScpiLogger);
           results.AddRange(results2);
           logger.Trace("sub event " + e.Fire(null)+" triggered");
         }
@@ -94,7 +94,7 @@ namespace Util.ScpiEventManager
         {
           logger.Trace("adding parameter \"" + ((ActionSetParameter)e).ParamName + "\" = \"" + ((ActionSetParameter)e).ParamValue + "\" triggered");
           // Later actions and nested events receive this same dictionary.
-          e.Fire(parameters);
+          e.Fire(args);
         }
         else
         {
@@ -108,13 +108,13 @@ namespace Util.ScpiEventManager
       return results;
     }
 
-		public string[] EventsCommands(Dictionary<string, string> commonParameters, params string[] events)
+		public string[] EventsCommands(Dictionary<string, string> args, params string[] eventsNames)
 		{
 			ScpiCommand commands = "";
 
-			events.SafeForEach(evts =>
+			eventsNames.SafeForEach(evts =>
 			{
-				commands += EventCommands(evts, commonParameters);
+				commands += EventCommands(evts, args);
 			});
 
       var result = new HashSet<string>();
