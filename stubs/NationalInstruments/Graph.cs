@@ -31,13 +31,18 @@ namespace NationalInstruments.Controls
 
     public class Graph : Control
     {
+        public Graph()
+        {
+            Children = new GraphChildren(this);
+        }
+
         public List<Axis> Axes { get; } = new List<Axis>();
 
         public List<Plot> Plots { get; } = new List<Plot>();
 
         public GraphDataCollection Data { get; } = new GraphDataCollection();
 
-        public List<object> Children { get; } = new List<object>();
+        public GraphChildren Children { get; }
 
         public GraphInteraction DefaultInteraction { get; set; }
 
@@ -64,6 +69,13 @@ namespace NationalInstruments.Controls
                 axis.Zoom(axis.Orientation == Orientation.Horizontal ? point.X / ActualWidth : 1 - point.Y / ActualHeight, factor);
         }
 
+        // The data index nearest to x; x itself when there is no data.
+        internal double NearestIndex(double x)
+        {
+            var indices = Data.OfType<IChartData>().SelectMany(d => d.Points).Select(p => p.X).ToList();
+            return indices.Count == 0 ? x : indices.MinBy(i => Math.Abs(i - x));
+        }
+
         // Fills the area so that the graph receives mouse input.
         protected override void OnRender(DrawingContext drawingContext)
         {
@@ -83,6 +95,24 @@ namespace NationalInstruments.Controls
                     Add(null);
                 base[index] = value;
             }
+        }
+    }
+
+    // Range cursors added here snap to this graph's data.
+    public class GraphChildren : List<object>
+    {
+        private readonly Graph graph;
+
+        internal GraphChildren(Graph graph)
+        {
+            this.graph = graph;
+        }
+
+        public new void AddRange(IEnumerable<object> items)
+        {
+            foreach (var cursor in items.OfType<RangeCursor>())
+                cursor.Graph = graph;
+            base.AddRange(items);
         }
     }
 
@@ -168,11 +198,16 @@ namespace NationalInstruments.Controls
 
         public Brush FillBrush { get; set; }
 
+        internal Graph Graph { get; set; }
+
+        // With SnapToData each end moves to the nearest data index of the graph.
         public Range<double> HorizontalRange
         {
             get { return horizontalRange; }
             set
             {
+                if (SnapToData && Graph != null)
+                    value = new Range<double>(Graph.NearestIndex(value.Minimum), Graph.NearestIndex(value.Maximum));
                 if (value == horizontalRange)
                     return;
                 horizontalRange = value;

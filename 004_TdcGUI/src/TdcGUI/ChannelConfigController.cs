@@ -170,15 +170,8 @@ namespace TdcGUI
             }
         }
 
-        /// <summary>
-        /// The unit combo box is refilled before the IsActive check, so it also runs during layout
-        /// updates, and it always targets channel 1.
-        /// </summary>
         private void Radiobtn_edge_Checked(object sender, RoutedEventArgs e)
         {
-            // Force units to be display in ps.
-            UtilFunctions.FillAndSelectComboBox(MainWin.comboBox_delayCh1, DELAY_UNITS, TimeUnit.PicoSec);
-
             if (!IsActive)
             {
                 return;

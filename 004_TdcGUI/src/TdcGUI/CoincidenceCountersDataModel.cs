@@ -143,7 +143,7 @@ namespace TdcGUI
             base.GetObjectData(info, context);
             // The key name is shared with the deserialization constructor; renaming it breaks
             // loading saved configurations.
-            info.AddValue("IsCoincidenceDisplayed", IsCounterDisplayed, typeof(Dictionary<string, bool?>));
+            info.AddValue("IsCoincidenceDisplayed", IsCounterDisplayed, typeof(Dictionary<Counter, bool?>));
             info.AddValue("CoinicidenceWindow", CoinicidenceWindow, typeof(TimeDouble));
             info.AddValue("IntegrationWindow", IntegrationWindow, typeof(TimeDouble));
             info.AddValue("CountersSubHistorySize", CountersSubHistorySize, typeof(int));

@@ -5,7 +5,7 @@ namespace TdcGUI
     /// </summary>
     class CoincidenceHistogramAcquisitonState : HistogramAcquisitonState
     {
-        private CoincidenceHistogramAcquisitionStateTransceiver histoTransceiver;
+        private new CoincidenceHistogramAcquisitionStateTransceiver histoTransceiver;
 
         public CoincidenceHistogramAcquisitonState()
         {
@@ -38,7 +38,7 @@ namespace TdcGUI
                 base.MainWindow = value;
                 // Gives only a setter; the getter comes from the base class. The base is assigned
                 // first so its transceivers are set.
-                histoTransceiver = value.MainWinTransceiver.CoincidenceHistogramAcquisitionTransceiver;
+                base.histoTransceiver = histoTransceiver = value.MainWinTransceiver.CoincidenceHistogramAcquisitionTransceiver;
             }
         }
 

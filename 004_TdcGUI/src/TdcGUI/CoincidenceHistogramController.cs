@@ -201,10 +201,10 @@ namespace TdcGUI
             // Filling the combo boxes fires SelectionChanged; disabling IsActive prevents
             // re-entry. The previous state is restored afterwards.
             IsActive = false;
-            coincidencesSignals_comboBoxes[coincIndex][0].FillAndSelectComboBox(dicts[0], coincidence.Stop1.Value);
+            coincidencesSignals_comboBoxes[coincIndex][0].FillAndSelectComboBox(dicts[0], stop1.Value);
             coincidencesSignals_comboBoxes[coincIndex][0].Foreground
                 = (coincidencesSignals_comboBoxes[coincIndex][0].SelectedItem as Label).Foreground;
-            coincidencesSignals_comboBoxes[coincIndex][1].FillAndSelectComboBox(dicts[1], coincidence.Stop2.Value);
+            coincidencesSignals_comboBoxes[coincIndex][1].FillAndSelectComboBox(dicts[1], stop2.Value);
             coincidencesSignals_comboBoxes[coincIndex][1].Foreground
                 = (coincidencesSignals_comboBoxes[coincIndex][1].SelectedItem as Label).Foreground;
             IsActive = tempIsActive;

@@ -54,7 +54,8 @@ namespace TdcGUI
         }
         private void AddEvents()
         {
-            connectionManager.ConnectionChanged += OnConnectionChanged;
+            // Handled on the window's thread, also when the collector thread sees the drop.
+            connectionManager.ConnectionChanged += (sender, e) => mainWin.Dispatcher.Invoke(() => OnConnectionChanged(sender, e));
         }
         private void OnConnectionChanged(object sender, EventArgs e)
         {

@@ -72,7 +72,8 @@ namespace TdcGUI
             private static readonly Assembly[] TrustedAssemblies =
             {
                 typeof(SettingsDataModel).Assembly,
-                typeof(Util.TimeDouble).Assembly
+                typeof(Util.TimeDouble).Assembly,
+                typeof(NIGraph.DataModel).Assembly
             };
 
             public override Type BindToType(string assemblyName, string typeName)

@@ -90,7 +90,7 @@ namespace TdcGUI
             Number = number;
             // One trigger instance is shared by all three pulse models, so their periods and
             // trigger settings stay the same.
-            Trigger = new TriggerDataModel();
+            Trigger = new TriggerDataModel { Generator = this };
             Clock = new ClockDataModel(Trigger);
             Spulse = new SPulseDataModel(Trigger);
             Mpulse = new MPulseDataModel(Trigger);
@@ -128,7 +128,18 @@ namespace TdcGUI
 
         public TimeDouble LegacyInternalPeriod { get; } = new TimeDouble();
         public TimeDouble Delay { get; } = new TimeDouble();
-        public TriggerMode Mode { get; set; }
+        public GeneratorDataModel Generator { get; internal set; }
+        public TriggerMode Mode
+        {
+            get;
+            set
+            {
+                // A clock runs on its own period: it cannot wait for an external trigger.
+                if (value == TriggerMode.EXT && Generator?.PulsePattern == PulsePatternType.CLOCK)
+                    throw new TdcGUIException("External trigger is not available for a clock", TdcGUIExcTag.ExternalTriggerIncompatibleWithClock);
+                field = value;
+            }
+        }
         public SourceType? Source { get; set; }
         public string ScpiSource
         {

@@ -8,7 +8,7 @@ namespace TdcGUI
     {
         protected RawAcquisitionTransceiver rawTransceiver;
         private List<InputTransceiver> inputTransceiver;
-        private HistogramAcquisitionStateTransceiver histoTransceiver;
+        protected HistogramAcquisitionStateTransceiver histoTransceiver;
         private DataCollector dataCollector;
         private MainWinTdc_Class mainWindow;
         /// <summary>
@@ -129,8 +129,8 @@ namespace TdcGUI
         }
 
         /// <summary>
-        /// Setting the main window also caches its transceivers; it must be set before Setup, Stop
-        /// or IsAcquisitionCompleted are used.
+        /// Setting the main window also caches its transceivers (each mode sets histoTransceiver to
+        /// its own); it must be set before Setup, Stop or IsAcquisitionCompleted are used.
         /// </summary>
         public virtual MainWinTdc_Class MainWindow
         {
@@ -142,8 +142,6 @@ namespace TdcGUI
                     mainWindow.MainWinTransceiver.RawAcquisitionTransceiver;
                 inputTransceiver =
                     mainWindow.MainWinTransceiver.InputTransceivers.Values.ToList<InputTransceiver>();
-                histoTransceiver =
-                    mainWindow.MainWinTransceiver.StartStopHistogramAcquisitionTransceiver;
             }
         }
 

@@ -81,7 +81,8 @@ namespace TdcGUI
 			// Subscribe to calibration status changes
 			CalibrationChecker.CalibrationStatusChanged += new EventHandler(CalibrationChecker_CalibrationStatusChanged);
 
-			application.ConnectionManager.ConnectionChanged += new EventHandler(ConnectionManager_ConnectionChanged);
+			// Handled on this window's thread, also when the collector thread sees the drop.
+			application.ConnectionManager.ConnectionChanged += (sender, e) => Dispatcher.Invoke(() => ConnectionManager_ConnectionChanged(sender, e));
 
 			// Update GUI upon license update (this applies to software and hardware licenses)
 			LicenseChecker.LicenseChanged += (sender, e) =>

@@ -102,11 +102,15 @@ namespace TdcGUI
                 return;
             }
 
-            // Stops and clears the current acquisition before loading. The result of the load is
-            // not checked, so the success message appears even if reading failed.
+            // Stops and clears the current acquisition before loading. As with the last
+            // auto-saved parameters, a failed load is reported and nothing is pushed.
             MainWin.AcquTimer.StopClick(false, false);
             MainWin.AcquTimer.ClearClick();
-            MainWin.TryToDeserializeData(filePath);
+            if (!MainWin.TryToDeserializeData(filePath))
+            {
+                MainWin.WriteStrToStatBar("Failed to load parameters from " + filePath, StatusBarBehavior.Fade);
+                return;
+            }
             application.PushAll();
             application.UpdateLayout();
 

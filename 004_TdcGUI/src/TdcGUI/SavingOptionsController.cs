@@ -295,7 +295,7 @@ namespace TdcGUI
 		public void ResetBindings()
 		{
 			logger.Trace("ResetBindings started ...");
-			var newTooltipBinding = new System.Windows.Data.Binding("CurrentDirectory")
+			var newTooltipBinding = new System.Windows.Data.Binding("SavingDirectory")
 			{
 				Source = MainWin.MainWinDataModel.SavingOptionsData
 			};

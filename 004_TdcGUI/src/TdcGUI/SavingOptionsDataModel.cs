@@ -103,9 +103,7 @@ namespace TdcGUI
             get => currentDirectory;
             set {
                 currentDirectory = value;
-                // The change notice uses the name "CurrentDirectory", not "SavingDirectory", so
-                // bindings must use that name.
-                OnPropertyChanged("CurrentDirectory");
+                OnPropertyChanged("SavingDirectory");
             }
         }
         public SaveMode HistogramSaveMode{ get; set; }

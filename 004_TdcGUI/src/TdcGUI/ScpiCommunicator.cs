@@ -1,4 +1,5 @@
 using Util;
+using TdcGUI.src.TdcGUI.Exceptions;
 
 namespace TdcGUI
 {
@@ -8,11 +9,19 @@ namespace TdcGUI
 
         /// <summary>
         /// This hides the base SendCommand rather than overriding it, so calls through the base
-        /// type skip the logging.
+        /// type skip the logging. A failed exchange (the device is gone) throws TdcConnexionException.
         /// </summary>
         public new string SendCommand(string command, bool muteScpiLogger)
         {
-            var result = base.SendCommand(command, 3, 3, 1);
+            string result;
+            try
+            {
+                result = base.SendCommand(command, 3, 3, 1);
+            }
+            catch (Elvis.Zmq.CommunicatorException e)
+            {
+                throw new TdcConnexionException(e.Message);
+            }
             if (!muteScpiLogger)
                 LogContainer?.Log(command, result);
             return result;

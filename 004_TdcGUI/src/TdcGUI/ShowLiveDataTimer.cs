@@ -165,9 +165,9 @@ namespace TdcGUI
             {
                 StartStopHistogramDataModel histoModel = MainWindow.MainWinDataModel.StartStopHistogramData;
 
-                for (int i = 0; i < histoModel.HiresStartChannels.Count; i++)
+                for (int i = 0; i < histoModel.StartChannels.Count; i++)
                 {
-                    int? ch = histoModel.HiresStartChannels[i];
+                    int? ch = histoModel.StartChannels[i];
                     bool showHisto = histoModel.IsHistogramDisplayed[i].Value;
                     if (ch == input_no && showHisto)
                     {

@@ -3,10 +3,10 @@ namespace TdcGUI
     internal class StartStopHistogramAcquisitionState : HistogramAcquisitonState
     {
         /// <summary>
-        /// This field hides the base class's private field of the same name; both are set from the
-        /// same source in MainWindow.
+        /// This field hides the base class's field of the same name; MainWindow sets both to the
+        /// start-stop transceiver.
         /// </summary>
-        private StartStopHistogramAcquisitionStateTransceiver histoTransceiver;
+        private new StartStopHistogramAcquisitionStateTransceiver histoTransceiver;
 
         public StartStopHistogramAcquisitionState()
         {
@@ -38,7 +38,7 @@ namespace TdcGUI
             set
             {
                 base.MainWindow = value;
-                histoTransceiver = value.MainWinTransceiver.StartStopHistogramAcquisitionTransceiver;
+                base.histoTransceiver = histoTransceiver = value.MainWinTransceiver.StartStopHistogramAcquisitionTransceiver;
             }
         }
     }                                   

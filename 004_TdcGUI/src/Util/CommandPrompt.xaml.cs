@@ -35,7 +35,7 @@ namespace Util
             {
                 scpiCommunicator.SendCommand(command, false);
             }
-            catch (Elvis.Zmq.CommunicatorException ex)
+            catch (TdcGUI.src.TdcGUI.Exceptions.TdcConnexionException ex)
             {
                 // A failed exchange (no device) is logged like an answer.
                 scpiCommunicator.LogContainer?.Log(command, ex.Message);

@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using TdcGUI;
+using Util;
+using Xunit;
+using EventHandler = Util.ScpiEventManager.EventHandler;
+using XmlParser = Util.ScpiEventManager.XmlParser;
+
+namespace Tests
+{
+    /// <summary>
+    /// Coincidence counters, generators, outputs and timestamp saving: the transceivers refuse behind the licence
+    /// check; the models, the shipped event definitions and the instrument and data-link stand-ins below them are
+    /// joined as the program joins them.
+    /// </summary>
+    public class ProgramCTests : IDisposable
+    {
+        private readonly TdcDevice.Device device = new TdcDevice.Device();
+        private readonly ScpiCommunicator communicator = new ScpiCommunicator();
+        private readonly EventHandler events;
+        private readonly int port;
+
+        public ProgramCTests()
+        {
+            port = device.Start(0);
+            Assert.True(communicator.Connect("127.0.0.1", port, 3, 3));
+            events = XmlParser.Extract(Path.Combine(AppContext.BaseDirectory, "config/events_definition.xml"), new EventHandler(communicator));
+        }
+
+        public void Dispose()
+        {
+            communicator.Dispose();
+            device.Dispose();
+        }
+
+        private static Dictionary<string, string> Args(params string[] pairs)
+        {
+            var args = new Dictionary<string, string>();
+            for (int i = 0; i < pairs.Length; i += 2)
+                args[pairs[i]] = pairs[i + 1];
+            return args;
+        }
+
+        private long Count(string id) => (long)events.TriggerEvent(id, null, true)[0];
+
+        [Fact]
+        public void CoincidenceCountersCountEachCombinationOfTheirInputs()
+        {
+            // The transceiver's layout for a 10 ns window: inputs 2-4 one window apart, the combiners' windows
+            // in windows after their first event.
+            const double width = 10000;
+            var windows = new Dictionary<string, (double Begin, double End)> { ["12"] = (0.5, 1.5), ["13"] = (1.5, 2.5), ["14"] = (2.5, 3.5),
+                ["23"] = (1.5, 2.5), ["24"] = (2.5, 3.5), ["34"] = (2.5, 3.5), ["123"] = (0, 2), ["124"] = (1, 3), ["134"] = (0, 2), ["234"] = (0, 2), ["1234"] = (1, 3) };
+            events.TriggerEvent("GUI_BaseConfig");
+            events.TriggerEvent("GUI_SetupCombinersCoincidenceConfig");
+            for (int delay = 6; delay <= 8; delay++)
+                events.TriggerEvent("GUI_SetInputDelay", Args("$blockNumber", delay.ToString(), "$value", ((delay - 5) * width).ToString()));
+            foreach (var window in windows)
+                events.TriggerEvent("GUI_setCoincidenceWindowDelays" + window.Key, Args("$delayBegin", (window.Value.Begin * width).ToString(), "$delayEnd", (window.Value.End * width).ToString()));
+            events.TriggerEvent("GUI_SetAllIntegrationTimes", Args("$value", "100"));
+            events.TriggerEvent("GUI_Ch3", Args("$value", "OFF"));
+            events.TriggerEvent("GUI_ClearCoincidenceCounters");
+            Thread.Sleep(300);
+
+            Assert.Equal(1000L, Count("GUI_getStartCount"));
+            Assert.Equal(0L, (long)events.TriggerEvent("GUI_getInputCount", Args("$blockNumber", "3"), true)[0]);
+            // With input 3 off, only the counters without it count.
+            foreach (var counter in windows.Keys)
+                Assert.True(counter.Contains('3') ? Count("GUI_getCoincidenceCount" + counter) == 0 : Count("GUI_getCoincidenceCount" + counter) > 1000, counter);
+        }
+
+        [Fact]
+        public void GeneratorRefusesUnlicensedAndTheDeviceRunsTheClockItWouldSend()
+        {
+            var model = new GeneratorDataModel(1);
+            model.SetDefaultValues();
+            model.PulsePattern = PulsePatternType.CLOCK;
+            model.Clock.Period.SetTime(2, TimeUnit.MicroSec, TimeUnit.PicoSec);
+            var generator = new GeneratorTransceiver(1) { EventHandler = events, GeneratorDataModel = model };
+
+            LicenseChecker.CheckCommandsAvailability(generator);
+            generator.PushAll();
+
+            Assert.False(generator.ClockTransceiver.CommandsAreLicensed);
+            Assert.Equal("INF;1000000;4000", communicator.SendCommand("GEN1:PNUM?;:GEN1:PPER?;:GEN1:PWID?", true));
+            // The clock transceiver's init: an endless pulse train of half-period pulses, triggered internally.
+            events.TriggerEvent("GUI_Generator_Init", Args("$blockNumber", "1", "$pnum", "INF", "$pper", model.Clock.Period.TimeValueToPicoseconds().ToString(),
+                "$pwid", model.Clock.PulseWidth.TimeValueToPicoseconds().ToString()));
+            events.TriggerEvent("GUI_Generator_InternalTrigger", Args("$blockNumber", "1"));
+            Assert.Equal("INF;2000000;1000000;AUTO", communicator.SendCommand("GEN1:PNUM?;:GEN1:PPER?;:GEN1:PWID?;:GEN1:TRIG:MODE?", true));
+        }
+
+        [Fact]
+        public void OutputRefusesUnlicensedAndTheDeviceLinksTheSourceItWouldSend()
+        {
+            var model = new OutputDataModel(1);
+            model.SetDefaultValues();
+            model.OutputSource = OutputSource.Generator4;
+            var output = new OutputTransceiver(2) { EventHandler = events, OutputDataModel = model };
+
+            LicenseChecker.CheckCommandsAvailability(output);
+            output.PushAll();
+
+            Assert.False(output.CommandsAreLicensed);
+            Assert.Equal("OFF;GEN2", communicator.SendCommand("OUTP2:ENAB?;:OUTP2:LINK?", true));
+            // Generators 1-4 are the device's sources 9-12.
+            events.TriggerEvent("GUI_Out", Args("$blockNumber", "2", "$value", "ON"));
+            events.TriggerEvent("GUI_Out_Source", Args("$blockNumber", "2", "$sourceNumber", "12"));
+            Assert.Equal("ON;GEN4", communicator.SendCommand("OUTP2:ENAB?;:OUTP2:LINK?", true));
+        }
+
+        [Fact]
+        public void DataLinkSavesTheDeviceTimestampsToTheNamedFile()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int linkPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            using var service = new DataLinkTargetService.Service($"tcp://127.0.0.1:{linkPort}", port);
+            service.Start();
+            using var link = new Elvis.Zmq.Communicator();
+            Assert.True(link.Connect("127.0.0.1", linkPort, 3, 3));
+            var saving = new SavingOptionsDataModel();
+            saving.SetDefaultValues();
+            string changed = null;
+            saving.PropertyChanged += (s, e) => changed = e.PropertyName;
+            saving.SavingDirectory = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            saving.AreRefIndexSaved = true;
+            Directory.CreateDirectory(saving.SavingDirectory);
+            string file = Path.Combine(saving.SavingDirectory, saving.GetTimestampsFileName(1)), id = "GUI-1@127.0.0.1";
+            var block = Args("$blockNumber", "1");
+            try
+            {
+                // The raw transceiver's sequence for input 1 against the start.
+                events.TriggerEvent("GUI_Raw_Link", Args("$blockNumber", "1", "$start", "STAR", "$stop", "TSCO5"));
+                events.TriggerEvent("GUI_Clear_Raw_Errors", block);
+                DataLinkTargetAnswer.Deserialize<DataLinkTargetAnswerStart>(link.SendCommand($"start-save --id \"{id}\" --channel 1 --address 127.0.0.1 --filename \"{file}\" --format ascii --with-ref-index"));
+                events.TriggerEvent("GUI_Acqu_StartRaw", block);
+                Thread.Sleep(400);
+                events.TriggerEvent("GUI_Acqu_StopRaw");
+                Assert.True(DataLinkTargetAnswer.Deserialize<DataLinkTargetAnswerList>(link.SendCommand("list")).Contains(id));
+                var stop = DataLinkTargetAnswer.Deserialize<DataLinkTargetAnswerStop>(link.SendCommand("stop " + id));
+
+                Assert.Equal(nameof(SavingOptionsDataModel.SavingDirectory), changed);
+                Assert.EndsWith("Results_Timestamps_C1.txt", file);
+                Assert.Empty(stop.Status.Errors);
+                Assert.Equal(0L, (long)events.TriggerEvent("GUI_Get_Raw_Errors", block, true)[0]);
+                // Input 1 answers 1 ns after each start (100 ps bins), one start after another.
+                var lines = File.ReadAllLines(file).Select(line => line.Split(',').Select(long.Parse).ToArray()).ToList();
+                Assert.Equal(stop.Status.AcquisitionsCount, lines.Count);
+                Assert.True(lines.Count > 1000);
+                Assert.All(lines, line => Assert.InRange(line[0], 800, 1200));
+                Assert.Equal(Enumerable.Range(0, lines.Count).Select(i => lines[0][1] + i), lines.Select(line => line[1]));
+            }
+            finally
+            {
+                Directory.Delete(saving.SavingDirectory, true);
+            }
+        }
+
+        [Fact]
+        public void AClockRefusesTheExternalTrigger()
+        {
+            var model = new GeneratorDataModel(1);
+            model.SetDefaultValues();
+            model.PulsePattern = PulsePatternType.CLOCK;
+
+            var e = Assert.Throws<TdcGUIException>(() => model.Trigger.Mode = TriggerMode.EXT);
+            Assert.Equal(TdcGUIExcTag.ExternalTriggerIncompatibleWithClock, e.Tag);
+            Assert.Equal(TriggerMode.INT, model.Clock.Trigger.Mode);
+            model.PulsePattern = PulsePatternType.SPULSE;
+            model.Trigger.Mode = TriggerMode.EXT;
+            Assert.Equal(TriggerMode.EXT, model.Spulse.Trigger.Mode);
+        }
+    }
+}
