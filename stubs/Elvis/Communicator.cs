@@ -1,5 +1,6 @@
 // Stands in for the maker's library Elvis: Elvis.Zmq.Communicator over a NetMQ request socket, its CommunicatorException, Elvis.Scpi.Communicator.
 using System;
+using System.ComponentModel;
 using System.Net.Sockets;
 using System.Threading;
 using NetMQ;
@@ -13,7 +14,7 @@ namespace Elvis.Zmq
     }
 
     /// <summary>Thread-safe: one exchange at a time. A failed exchange marks the link down and raises Disconnected.</summary>
-    public class Communicator : IDisposable
+    public class Communicator : IDisposable, INotifyPropertyChanged
     {
         private readonly object sync = new object();
         private RequestSocket socket;
@@ -21,6 +22,7 @@ namespace Elvis.Zmq
 
         public event EventHandler Connected;
         public event EventHandler Disconnected;
+        public event PropertyChangedEventHandler PropertyChanged;
         public bool IsConnected { get; private set; }
         public string IP { get; private set; }
 
@@ -130,8 +132,10 @@ namespace Elvis.Zmq
                 changed = IsConnected != connected;
                 IsConnected = connected;
             }
-            if (changed)
-                (connected ? Connected : Disconnected)?.Invoke(this, EventArgs.Empty);
+            if (!changed)
+                return;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsConnected)));
+            (connected ? Connected : Disconnected)?.Invoke(this, EventArgs.Empty);
         }
     }
 }
