@@ -230,7 +230,7 @@ namespace TdcGUI
 
             bool trigInt = GeneratorModel.Spulse.Trigger.Mode == TriggerMode.INT;
 
-            pwid = pwid ?? GeneratorModel.Spulse.PulseWidth;
+            pwid = pwid ?? new Util.TimeDouble(GeneratorModel.Spulse.PulseWidth);
             if (trigInt && period < pwid)
             {
                 numericTextBoxSinglePulseWidth.AnimateBackground();
@@ -270,8 +270,8 @@ namespace TdcGUI
 
             bool trigInt = GeneratorModel.Spulse.Trigger.Mode == TriggerMode.INT;
 
-            pper = pper ?? GeneratorModel.Mpulse.PulsePeriod;
-            pwid = pwid ?? GeneratorModel.Mpulse.PulseWidth;
+            pper = pper ?? new Util.TimeDouble(GeneratorModel.Mpulse.PulsePeriod);
+            pwid = pwid ?? new Util.TimeDouble(GeneratorModel.Mpulse.PulseWidth);
             pnum = pnum ?? GeneratorModel.Mpulse.PulseNumber;
 
             // Limits are only enforced under internal trigger; under external trigger the values

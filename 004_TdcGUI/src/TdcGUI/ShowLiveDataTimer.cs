@@ -109,7 +109,7 @@ namespace TdcGUI
         /// </summary>
         private void AddEvents()
         {
-            this.ScpiCommunicator.Disconnected += LostConnection;
+            this.ScpiCommunicator.Disconnected += (sender, e) => Dispatcher.Invoke(() => LostConnection(sender, e));
         }
 
         private void LostConnection(object sender, EventArgs e)
