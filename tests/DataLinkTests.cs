@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using TdcGUI;
 using Util;
 using Xunit;
@@ -40,10 +38,7 @@ namespace Tests
         [Fact]
         public void AnErrorReplyThrowsDataLinkTargetException()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = DeviceSession.FreeLoopbackPort();
             using var link = new DataLinkTargetService.Service($"tcp://127.0.0.1:{port}");
             link.Start();
             using var communicator = new Elvis.Zmq.Communicator();

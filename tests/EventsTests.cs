@@ -18,32 +18,8 @@ namespace Tests
     /// The program's own joining: the shipped events file read by XmlParser, an EventHandler over a
     /// ScpiCommunicator, and the instrument stand-in answering on a free loopback port.
     /// </summary>
-    public class EventsTests : IDisposable
+    public class EventsTests : DeviceSession
     {
-        private readonly TdcDevice.Device device = new TdcDevice.Device();
-        private readonly ScpiCommunicator communicator = new ScpiCommunicator();
-        private readonly EventHandler events;
-
-        public EventsTests()
-        {
-            Assert.True(communicator.Connect("127.0.0.1", device.Start(0), 3, 3));
-            events = XmlParser.Extract(Path.Combine(AppContext.BaseDirectory, "config/events_definition.xml"), new EventHandler(communicator));
-        }
-
-        public void Dispose()
-        {
-            communicator.Dispose();
-            device.Dispose();
-        }
-
-        private static Dictionary<string, string> Args(params string[] pairs)
-        {
-            var args = new Dictionary<string, string>();
-            for (int i = 0; i < pairs.Length; i += 2)
-                args[pairs[i]] = pairs[i + 1];
-            return args;
-        }
-
         [Fact]
         public void EveryEventTheCodeTriggersIsDefinedWithHeadersTheDeviceKnows()
         {

@@ -6,8 +6,6 @@ using TdcGUI;
 using TdcGUI.src.TdcGUI.Exceptions;
 using Util;
 using Xunit;
-using EventHandler = Util.ScpiEventManager.EventHandler;
-using XmlParser = Util.ScpiEventManager.XmlParser;
 
 namespace Tests
 {
@@ -15,26 +13,15 @@ namespace Tests
     /// Connect, settings, recalibration, SCPI console and parameter sets: the shipped configuration and events file, the
     /// connection manager over a ScpiCommunicator, and the instrument stand-in on a free loopback port.
     /// </summary>
-    public class ProgramATests : IDisposable
+    public class ProgramATests : DeviceSession
     {
-        private readonly TdcDevice.Device device = new TdcDevice.Device();
-        private readonly int port;
-        private readonly ScpiCommunicator communicator = new ScpiCommunicator();
-        private readonly EventHandler events;
         private readonly ApplicationConfiguration configuration = new ApplicationConfiguration(
             Path.Combine(AppContext.BaseDirectory, "no-user.conf"), Path.Combine(AppContext.BaseDirectory, "config/TdcGUI.conf"));
 
-        public ProgramATests()
+        // Each test connects the communicator itself, so the connection manager can follow it.
+        public ProgramATests() : base(connect: false)
         {
-            port = device.Start(0);
             configuration.Load();
-            events = XmlParser.Extract(Path.Combine(AppContext.BaseDirectory, "config/events_definition.xml"), new EventHandler(communicator));
-        }
-
-        public void Dispose()
-        {
-            communicator.Dispose();
-            device.Dispose();
         }
 
         [Fact]

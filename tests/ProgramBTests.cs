@@ -1,13 +1,9 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using TdcGUI;
 using Util;
 using Xunit;
-using EventHandler = Util.ScpiEventManager.EventHandler;
-using XmlParser = Util.ScpiEventManager.XmlParser;
 
 namespace Tests
 {
@@ -15,32 +11,8 @@ namespace Tests
     /// The input, live-rate, histogram and acquisition jobs: their transceivers refuse behind the licence check, so
     /// each job is followed through the events they trigger to the instrument stand-in.
     /// </summary>
-    public class ProgramBTests : IDisposable
+    public class ProgramBTests : DeviceSession
     {
-        private readonly TdcDevice.Device device = new TdcDevice.Device();
-        private readonly ScpiCommunicator communicator = new ScpiCommunicator();
-        private readonly EventHandler events;
-
-        public ProgramBTests()
-        {
-            Assert.True(communicator.Connect("127.0.0.1", device.Start(0), 3, 3));
-            events = XmlParser.Extract(Path.Combine(AppContext.BaseDirectory, "config/events_definition.xml"), new EventHandler(communicator));
-        }
-
-        public void Dispose()
-        {
-            communicator.Dispose();
-            device.Dispose();
-        }
-
-        private static Dictionary<string, string> Args(params string[] pairs)
-        {
-            var args = new Dictionary<string, string>();
-            for (int i = 0; i < pairs.Length; i += 2)
-                args[pairs[i]] = pairs[i + 1];
-            return args;
-        }
-
         private string Ask(string query) => communicator.SendCommand(query, true);
 
         private T Refused<T>(T transceiver) where T : IBaseTransceiver

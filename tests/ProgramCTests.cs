@@ -1,15 +1,10 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using TdcGUI;
 using Util;
 using Xunit;
-using EventHandler = Util.ScpiEventManager.EventHandler;
-using XmlParser = Util.ScpiEventManager.XmlParser;
 
 namespace Tests
 {
@@ -18,34 +13,8 @@ namespace Tests
     /// check; the models, the shipped event definitions and the instrument and data-link stand-ins below them are
     /// joined as the program joins them.
     /// </summary>
-    public class ProgramCTests : IDisposable
+    public class ProgramCTests : DeviceSession
     {
-        private readonly TdcDevice.Device device = new TdcDevice.Device();
-        private readonly ScpiCommunicator communicator = new ScpiCommunicator();
-        private readonly EventHandler events;
-        private readonly int port;
-
-        public ProgramCTests()
-        {
-            port = device.Start(0);
-            Assert.True(communicator.Connect("127.0.0.1", port, 3, 3));
-            events = XmlParser.Extract(Path.Combine(AppContext.BaseDirectory, "config/events_definition.xml"), new EventHandler(communicator));
-        }
-
-        public void Dispose()
-        {
-            communicator.Dispose();
-            device.Dispose();
-        }
-
-        private static Dictionary<string, string> Args(params string[] pairs)
-        {
-            var args = new Dictionary<string, string>();
-            for (int i = 0; i < pairs.Length; i += 2)
-                args[pairs[i]] = pairs[i + 1];
-            return args;
-        }
-
         private long Count(string id) => (long)events.TriggerEvent(id, null, true)[0];
 
         [Fact]
@@ -117,10 +86,7 @@ namespace Tests
         [Fact]
         public void DataLinkSavesTheDeviceTimestampsToTheNamedFile()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int linkPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int linkPort = FreeLoopbackPort();
             using var service = new DataLinkTargetService.Service($"tcp://127.0.0.1:{linkPort}", port);
             service.Start();
             using var link = new Elvis.Zmq.Communicator();

@@ -680,10 +680,10 @@ namespace ConfigEditor {
 
       foreach (var link in block.Links) {
         if (link.TargetBlock != null) {
-          // Recursion only descends into a target whose links are not all collected yet, which
-          // stops cycles between blocks. All() is true for a target with no links, so such targets
-          // are never entered.
-          if (link.TargetBlock.Links.All(belowBlockLink => linksBelow.Contains(belowBlockLink)) == false) {
+          // Recursion only descends into a target whose links to registered blocks (the only ones
+          // collected) are not all collected yet, which stops cycles between blocks. All() is true
+          // for a target with no links, so such targets are never entered.
+          if (link.TargetBlock.Links.All(belowBlockLink => linksBelow.Contains(belowBlockLink) || belowBlockLink.TargetBlock == null || !Blocks.ContainsKey(belowBlockLink.TargetBlock.Name)) == false) {
             linksBelow = linksBelow.Union(GetLinksBelow(link.TargetBlock, linksBelow)).ToArray();
           }
         }

@@ -1,5 +1,5 @@
 // Stands in for Syncfusion's SfDiagram and its settings, info and fit-to-page command: a plain panel that places each
-// node's content at its offset, draws each connector as a straight line between its ports, selects nodes by click
+// node's content and ports at its offset, draws each connector as a straight line between its ports, selects nodes by click
 // (Ctrl adds or removes) and scales the page to fit the view.
 using System;
 using System.Collections.Generic;
@@ -112,6 +112,14 @@ namespace Syncfusion.UI.Xaml.Diagram
                 e.Handled = true;
             };
             page.Children.Add(host);
+            foreach (var port in ((IEnumerable<IPort>)node.Ports).OfType<NodePortViewModel>())
+            {
+                var shape = new Path { Data = (Geometry)port.Shape, Style = port.ShapeStyle, IsHitTestVisible = false };
+                var center = PortPoint(other => other == port);
+                Canvas.SetLeft(shape, center.X - shape.Data.Bounds.Width / 2);
+                Canvas.SetTop(shape, center.Y - shape.Data.Bounds.Height / 2);
+                page.Children.Add(shape);
+            }
         }
 
         private void AddConnector(ConnectorViewModel connector)

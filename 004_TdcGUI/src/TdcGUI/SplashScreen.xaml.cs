@@ -36,11 +36,11 @@ namespace TdcGUI
       }
 
       /// <summary>
-      /// Requires ShowSplash to have run and its thread to have created the window, otherwise
-      /// splashWindow is null.
+      /// Requires ShowSplash to have run; waits until its thread has created the window.
       /// </summary>
       public static void CloseSplash()
       {
+         SpinWait.SpinUntil(() => splashWindow != null);
          splashWindow.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => splashWindow.Close()));
 
 #pragma warning disable VSTHRD001 // Avoid legacy thread switching APIs
