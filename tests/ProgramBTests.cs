@@ -62,16 +62,21 @@ namespace Tests
             Assert.Equal(0, Refused(new InputCountRetrievalTransceiver(1)).GetInputCounts());
             Assert.Equal(0, Refused(new InputErrorRetrievalTransceiver(0)).GetInputError());
 
-            // Without the internal clock the inputs count errors instead of events.
+            Assert.False((bool)events.TriggerEvent("GUI_Get_DNL_Warning", null, true)[0]);
+            Assert.Equal(0L, events.TriggerEvent("GUI_getStartError", Args(), true)[0]);
+
+            // Without the internal clock the inputs count no events and a calibration fails: the inputs then
+            // report error code 1 (bad calibration) until it is cleared after a calibration that succeeds.
             events.TriggerEvent("GUI_Sync", Args("$value", "EXT"));
+            events.TriggerEvent("GUI_Recalibrate");
             Thread.Sleep(300);
             Assert.Equal(0L, events.TriggerEvent("GUI_getInputCount", Args("$blockNumber", "1"), true)[0]);
-            Assert.True((long)events.TriggerEvent("GUI_getStartError", Args(), true)[0] > 0);
+            Assert.Equal(1L, events.TriggerEvent("GUI_getStartError", Args(), true)[0]);
             events.TriggerEvent("GUI_Sync", Args("$value", "INT"));
+            events.TriggerEvent("GUI_Recalibrate");
             events.TriggerEvent("GUI_clearStartError", Args(), true);
 
             Assert.Equal(0L, events.TriggerEvent("GUI_getStartError", Args(), true)[0]);
-            Assert.False((bool)events.TriggerEvent("GUI_Get_DNL_Warning", null, true)[0]);
         }
 
         [Fact]

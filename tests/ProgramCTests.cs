@@ -25,22 +25,41 @@ namespace Tests
             const double width = 10000;
             var windows = new Dictionary<string, (double Begin, double End)> { ["12"] = (0.5, 1.5), ["13"] = (1.5, 2.5), ["14"] = (2.5, 3.5),
                 ["23"] = (1.5, 2.5), ["24"] = (2.5, 3.5), ["34"] = (2.5, 3.5), ["123"] = (0, 2), ["124"] = (1, 3), ["134"] = (0, 2), ["234"] = (0, 2), ["1234"] = (1, 3) };
+            // Input n's own delay on DELAn, and on its spaced copy DELA(n+4) as the transceiver sends it.
+            void Delay(int input, double windows)
+            {
+                events.TriggerEvent("GUI_SetInputDelay", Args("$blockNumber", input.ToString(), "$value", (windows * width).ToString()));
+                events.TriggerEvent("GUI_SetInputDelay", Args("$blockNumber", (input + 4).ToString(), "$value", ((input - 1 + windows) * width).ToString()));
+            }
+            // Over the 100 ms integration time the start input counts 1000 pulses; so does each counter whose inputs all take part.
+            void AssertCountsWithout(char input)
+            {
+                events.TriggerEvent("GUI_ClearCoincidenceCounters");
+                Thread.Sleep(300);
+                Assert.Equal(1000L, Count("GUI_getStartCount"));
+                foreach (var counter in windows.Keys)
+                    Assert.True(Count("GUI_getCoincidenceCount" + counter) == (counter.Contains(input) ? 0 : 1000), counter + " without " + input);
+            }
             events.TriggerEvent("GUI_BaseConfig");
             events.TriggerEvent("GUI_SetupCombinersCoincidenceConfig");
-            for (int delay = 6; delay <= 8; delay++)
-                events.TriggerEvent("GUI_SetInputDelay", Args("$blockNumber", delay.ToString(), "$value", ((delay - 5) * width).ToString()));
+            for (int input = 2; input <= 4; input++)
+                Delay(input, 0);
             foreach (var window in windows)
                 events.TriggerEvent("GUI_setCoincidenceWindowDelays" + window.Key, Args("$delayBegin", (window.Value.Begin * width).ToString(), "$delayEnd", (window.Value.End * width).ToString()));
             events.TriggerEvent("GUI_SetAllIntegrationTimes", Args("$value", "100"));
             events.TriggerEvent("GUI_Ch3", Args("$value", "OFF"));
-            events.TriggerEvent("GUI_ClearCoincidenceCounters");
-            Thread.Sleep(300);
 
-            Assert.Equal(1000L, Count("GUI_getStartCount"));
+            AssertCountsWithout('3');
             Assert.Equal(0L, (long)events.TriggerEvent("GUI_getInputCount", Args("$blockNumber", "3"), true)[0]);
-            // With input 3 off, only the counters without it count.
-            foreach (var counter in windows.Keys)
-                Assert.True(counter.Contains('3') ? Count("GUI_getCoincidenceCount" + counter) == 0 : Count("GUI_getCoincidenceCount" + counter) > 1000, counter);
+            // An input delayed out of its windows (half a window either side for the pairs, a whole one for the rest)
+            // leaves the counters that involve it, whichever pair it starts or ends.
+            events.TriggerEvent("GUI_Ch3", Args("$value", "ON"));
+            foreach (int delayed in new[] { 2, 3 })
+            {
+                Delay(delayed, 1.2);
+                AssertCountsWithout((char)('0' + delayed));
+                Delay(delayed, 0);
+            }
         }
 
         [Fact]

@@ -1,6 +1,7 @@
-// Stands in for NI Measurement Studio's Graph with its axes, plots, legend and range cursor: plain elements holding their settings, no plot drawing.
+// Stands in for NI Measurement Studio's Graph with its axes, plots, legend and range cursor: plain elements holding their settings (a FitLoosely axis follows the data), no plot drawing.
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Numerics;
 using System.Windows;
@@ -34,9 +35,10 @@ namespace NationalInstruments.Controls
         public Graph()
         {
             Children = new GraphChildren(this);
+            Axes = new GraphAxes(this);
         }
 
-        public List<Axis> Axes { get; } = new List<Axis>();
+        public GraphAxes Axes { get; }
 
         public List<Plot> Plots { get; } = new List<Plot>();
 
@@ -49,14 +51,16 @@ namespace NationalInstruments.Controls
         // Sets every axis to the extent of the data on its side.
         public void ZoomToFit()
         {
-            var points = Data.OfType<IChartData>().SelectMany(d => d.Points).ToList();
-            if (points.Count == 0)
-                return;
             foreach (var axis in Axes)
-            {
-                var values = points.Select(p => axis.Orientation == Orientation.Horizontal ? p.X : p.Y).ToList();
-                axis.SetRange(values.Min(), values.Max());
-            }
+                if (Extent(axis) is { } extent)
+                    axis.SetRange(extent.Minimum, extent.Maximum);
+        }
+
+        // The extent of the data on the axis' side; null when there is no data.
+        internal Range<double> Extent(Axis axis)
+        {
+            var values = Data.OfType<IChartData>().SelectMany(d => d.Points).Select(p => axis.Orientation == Orientation.Horizontal ? p.X : p.Y).ToList();
+            return values.Count == 0 ? null : new Range<double>(values.Min(), values.Max());
         }
 
         public void ZoomInOnPoint(Point point) => ZoomOnPoint(point, 0.5);
@@ -95,6 +99,23 @@ namespace NationalInstruments.Controls
                     Add(null);
                 base[index] = value;
             }
+        }
+    }
+
+    // Axes added here, from XAML too, belong to this graph.
+    public class GraphAxes : Collection<Axis>
+    {
+        private readonly Graph graph;
+
+        internal GraphAxes(Graph graph)
+        {
+            this.graph = graph;
+        }
+
+        protected override void InsertItem(int index, Axis item)
+        {
+            item.Graph = graph;
+            base.InsertItem(index, item);
         }
     }
 
@@ -139,9 +160,21 @@ namespace NationalInstruments.Controls
 
     public abstract class Axis
     {
+        private RangeAdjuster adjuster;
+        private Range<double> fitted;
+
         public Orientation Orientation { get; set; }
 
-        public RangeAdjuster Adjuster { get; set; }
+        // Setting it fits the range again on the next read.
+        public RangeAdjuster Adjuster
+        {
+            get { return adjuster; }
+            set
+            {
+                adjuster = value;
+                fitted = null;
+            }
+        }
 
         public RangeScaleKind ScaleKind { get; set; }
 
@@ -149,7 +182,19 @@ namespace NationalInstruments.Controls
 
         public GridLines MinorGridLines { get; set; }
 
+        internal Graph Graph { get; set; }
+
         internal abstract void SetRange(double minimum, double maximum);
+
+        // With FitLoosely the range takes the extent of the graph's data when it changed since the last fit;
+        // with None it keeps its range.
+        protected void Adjust()
+        {
+            if (Adjuster != RangeAdjuster.FitLoosely || Graph?.Extent(this) is not { } extent || extent == fitted)
+                return;
+            fitted = extent;
+            SetRange(extent.Minimum, extent.Maximum);
+        }
 
         // Scales the range by factor around the point at fraction (0..1) of it.
         internal abstract void Zoom(double fraction, double factor);
@@ -157,11 +202,20 @@ namespace NationalInstruments.Controls
 
     public abstract class Axis<T> : Axis where T : INumber<T>
     {
-        public Range<T> Range { get; private set; } = new Range<T>(T.Zero, T.CreateChecked(10));
+        private Range<T> range = new Range<T>(T.Zero, T.CreateChecked(10));
+
+        public Range<T> Range
+        {
+            get
+            {
+                Adjust();
+                return range;
+            }
+        }
 
         internal override void SetRange(double minimum, double maximum)
         {
-            Range = new Range<T>(T.CreateSaturating(minimum), T.CreateSaturating(maximum));
+            range = new Range<T>(T.CreateSaturating(minimum), T.CreateSaturating(maximum));
         }
 
         internal override void Zoom(double fraction, double factor)

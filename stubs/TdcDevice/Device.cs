@@ -44,8 +44,9 @@ namespace TdcDevice
         readonly Dictionary<string, Func<string>> queries = new Dictionary<string, Func<string>>();
         readonly Dictionary<string, System.Action> actions = new Dictionary<string, System.Action>();
         readonly Stopwatch clock = Stopwatch.StartNew();
-        readonly long[] inputErrors = new long[5], coincidences = new long[25], rawErrors = new long[5], rawRefIndex = new long[5], rawRefTime = new long[5];
+        readonly long[] inputErrors = new long[5], rawErrors = new long[5], rawRefIndex = new long[5], rawRefTime = new long[5];
         readonly long[][] histograms = new long[5][];
+        readonly Queue<long>[] coincidences = Enumerable.Range(0, 25).Select(n => new Queue<long>()).ToArray();
         readonly List<string>[] raw = new List<string>[5];
         long lastPulse, playStart, calibrationEnd = -CALIBRATION_TIME;
         bool playing;
@@ -85,8 +86,8 @@ namespace TdcDevice
                 Number($"TSCO{n}:WIND:BEGI", "0");
                 Number($"TSCO{n}:WIND:END", "0");
                 int tsco = n;
-                queries[$"TSCO{n}:COUN"] = () => coincidences[tsco].ToString(Invariant);
-                actions[$"TSCO{n}:COUN:CLE"] = () => coincidences[tsco] = 0;
+                queries[$"TSCO{n}:COUN"] = () => CountCoincidences(tsco);
+                actions[$"TSCO{n}:COUN:CLE"] = () => coincidences[tsco].Clear();
             }
             for (int n = 1; n <= 4; n++)
             {
@@ -233,6 +234,17 @@ namespace TdcDevice
         }
 
         /// <summary>
+        /// Coincidences that TSCO n passed in the start input's last integration time, pulse by pulse as the inputs count.
+        /// </summary>
+        string CountCoincidences(int n)
+        {
+            long from = lastPulse - Value("STAR:COUN:INTE") * 1_000_000_000 / PERIOD;
+            while (coincidences[n].Count > 0 && coincidences[n].Peek() <= from)
+                coincidences[n].Dequeue();
+            return coincidences[n].Count.ToString(Invariant);
+        }
+
+        /// <summary>
         /// Hands out and forgets the timestamps that RAW block n gathered: one line "time,refIndex" each,
         /// time in ps after the last event of the block's REF source (after the start of sending when REF is
         /// NONE), refIndex counting those REF events.
@@ -267,17 +279,19 @@ namespace TdcDevice
             var raws = Enumerable.Range(1, 4).Where(n => settings[$"RAW{n}:SEND"].Value == "ON").Select(n => (n, Source(settings[$"RAW{n}:REF:LINK"].Value),
                 Source(settings[$"RAW{n}:STOP:LINK"].Value), Resolution(settings[$"RAW{n}:RES"].Value))).ToArray();
             var t = new long?[5];
+            bool calibrationFailed = calibrationResult == "FAILURE";
             for (long k = lastPulse + 1; k <= last; k++)
             {
                 for (int ch = 0; ch < 5; ch++)
                 {
                     t[ch] = enabled[ch] && !External ? (k * PERIOD + (ch == 0 ? starDelay : INPUT_OFFSET) + Jitter(k, ch)) / resolution * resolution : null;
-                    if (enabled[ch] && External)
-                        inputErrors[ch]++;
+                    // Error code 1 (bad calibration) stands while the last calibration failed.
+                    if (enabled[ch] && calibrationFailed)
+                        inputErrors[ch] = 1;
                 }
                 foreach (var (n, coincidence) in tsco)
                     if (coincidence(t) != null)
-                        coincidences[n]++;
+                        coincidences[n].Enqueue(k);
                 if (playing && k * PERIOD >= playStart && k * PERIOD < stop)
                     foreach (var (n, reference, stopSource, min, width) in hist)
                     {
@@ -302,6 +316,8 @@ namespace TdcDevice
                 }
             }
             lastPulse = last;
+            foreach (var (n, _) in tsco)
+                CountCoincidences(n);
         }
 
         /// <summary>
