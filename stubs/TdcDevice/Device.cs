@@ -86,7 +86,7 @@ namespace TdcDevice
                 Number($"TSCO{n}:WIND:BEGI", "0");
                 Number($"TSCO{n}:WIND:END", "0");
                 int tsco = n;
-                queries[$"TSCO{n}:COUN"] = () => CountCoincidences(tsco);
+                queries[$"TSCO{n}:COUN"] = () => CountCoincidences(tsco).ToString(Invariant);
                 actions[$"TSCO{n}:COUN:CLE"] = () => coincidences[tsco].Clear();
             }
             for (int n = 1; n <= 4; n++)
@@ -234,14 +234,15 @@ namespace TdcDevice
         }
 
         /// <summary>
-        /// Coincidences that TSCO n passed in the start input's last integration time, pulse by pulse as the inputs count.
+        /// Coincidences that TSCO n passed in the start input's last integration time, pulse by pulse as the inputs count;
+        /// older ones are forgotten.
         /// </summary>
-        string CountCoincidences(int n)
+        long CountCoincidences(int n)
         {
             long from = lastPulse - Value("STAR:COUN:INTE") * 1_000_000_000 / PERIOD;
             while (coincidences[n].Count > 0 && coincidences[n].Peek() <= from)
                 coincidences[n].Dequeue();
-            return coincidences[n].Count.ToString(Invariant);
+            return coincidences[n].Count;
         }
 
         /// <summary>
