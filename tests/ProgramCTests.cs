@@ -25,11 +25,13 @@ namespace Tests
             const double width = 10000;
             var windows = new Dictionary<string, (double Begin, double End)> { ["12"] = (0.5, 1.5), ["13"] = (1.5, 2.5), ["14"] = (2.5, 3.5),
                 ["23"] = (1.5, 2.5), ["24"] = (2.5, 3.5), ["34"] = (2.5, 3.5), ["123"] = (0, 2), ["124"] = (1, 3), ["134"] = (0, 2), ["234"] = (0, 2), ["1234"] = (1, 3) };
-            // Input n's own delay on DELAn, and on its spaced copy DELA(n+4) as the transceiver sends it.
+            // Input n's own delay on DELAn, and for inputs 2-4 on its spaced copy DELA(n+4) as the transceiver sends it;
+            // input 1's copy follows DELA1.
             void Delay(int input, double windows)
             {
                 events.TriggerEvent("GUI_SetInputDelay", Args("$blockNumber", input.ToString(), "$value", (windows * width).ToString()));
-                events.TriggerEvent("GUI_SetInputDelay", Args("$blockNumber", (input + 4).ToString(), "$value", ((input - 1 + windows) * width).ToString()));
+                if (input > 1)
+                    events.TriggerEvent("GUI_SetInputDelay", Args("$blockNumber", (input + 4).ToString(), "$value", ((input - 1 + windows) * width).ToString()));
             }
             // Over the 100 ms integration time the start input counts 1000 pulses; so does each counter whose inputs all take part.
             void AssertCountsWithout(char input)
@@ -54,7 +56,7 @@ namespace Tests
             // An input delayed out of its windows (half a window either side for the pairs, a whole one for the rest)
             // leaves the counters that involve it, whichever pair it starts or ends.
             events.TriggerEvent("GUI_Ch3", Args("$value", "ON"));
-            foreach (int delayed in new[] { 2, 3 })
+            foreach (int delayed in new[] { 1, 2, 3 })
             {
                 Delay(delayed, 1.2);
                 AssertCountsWithout((char)('0' + delayed));
