@@ -58,6 +58,8 @@ namespace Tests
             events.TriggerEvent("GUI_Generator_ExternalTrigger", Args("$blockNumber", "3", "$trig", "DELA2", "$delay", "1500"));
 
             Assert.Equal("EXT;DELA2;1500", communicator.SendCommand("GEN3:TRIG:MODE?;:GEN3:TRIG:LINK?;:GEN3:TRIG:DELA?", true));
+            // A value holding its own key is expanded a bounded number of times.
+            Assert.True(System.Threading.Tasks.Task.Run(() => events.EventsCommands(Args("$blockNumber", "1", "$value", "1$value"), "GUI_Out_Mode")).Wait(5000));
         }
 
         [Fact]

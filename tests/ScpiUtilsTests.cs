@@ -23,6 +23,7 @@ namespace Tests
             ScpiCommand line = "SOUR:VOLT 1;CURR 2;:STAR:MODE INT";
             Assert.Equal(ScpiCommandType.SequenceOfCommands, line.Type);
             Assert.Equal(new[] { "SOUR:VOLT 1", "SOUR:CURR 2", "STAR:MODE INT" }, System.Array.ConvertAll(line.Split(), c => (string)c));
+            Assert.Equal("REC:NAME 2", (string)new ScpiCommand("REC:FILE C:\\a;NAME 2").Split()[1]);
         }
 
         [Fact]
@@ -30,6 +31,7 @@ namespace Tests
         {
             Assert.Equal("A 1;:B 2", (string)ScpiCommand.Join("A 1", "B 2"));
             Assert.Equal("A:X 1;Y 2;:B 3", (string)new ScpiCommand("A:X 1;:A:Y 2;:B 3").Reduce());
+            Assert.Equal("REC:FILE 12:30;NAME 2", (string)new ScpiCommand("REC:FILE 12:30;:REC:NAME 2").Reduce());
         }
 
         [Fact]

@@ -173,18 +173,23 @@ namespace ConfigEditor
 			int i = 0;
 			foreach (var histogram in histograms.Values)
 			{
-				// Checkboxes are reused by name to keep the user's choice. New ones start checked.
+				// Checkboxes are reused by name to keep the user's choice and their handlers. New ones
+				// start checked.
+				var reused = checkboxes.ContainsKey(histogram.Name);
 				var chk_show = checkboxes.ContainsKey(histogram.Name) ? checkboxes[histogram.Name] : checkboxes[histogram.Name] = new CheckBox() { Content = histogram.Name, IsChecked = true, HorizontalAlignment = HorizontalAlignment.Center };
 				chk_show.Foreground = histogram.Color;
 
-				chk_show.Unchecked += (sender, e) =>
+				if (!reused)
 				{
-					UpdateHistograms();
-				};
-				chk_show.Checked += (sender, e) =>
-				{
-					UpdateHistograms();
-				};
+					chk_show.Unchecked += (sender, e) =>
+					{
+						UpdateHistograms();
+					};
+					chk_show.Checked += (sender, e) =>
+					{
+						UpdateHistograms();
+					};
+				}
 
 				gridShowHistogram.ColumnDefinitions.Add(new ColumnDefinition());
 				gridShowHistogram.Children.Add(chk_show);

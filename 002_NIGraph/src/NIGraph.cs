@@ -265,8 +265,10 @@ namespace NIGraph
             AutozoomOnAxisY = this.DataModel.AutozoomOnAxisY;
             // Re-applies the current visibility so the menu header matches the legend.
             ShowLegend = this.ShowLegend;
-            // Always brings the control back to pan mode, whatever mode was active before.
+            // Always brings the control back to pan mode, whatever mode was active before; the
+            // handlers are off here, so the zoom toggle is cleared too.
             this.toggleButton_pan.IsChecked = true;
+            this.toggleButton_Zoom.IsChecked = false;
             this.graph.DefaultInteraction = GraphInteraction.Pan;
 
             UpdateDataModelWhenPropertiesChange = true;

@@ -123,9 +123,10 @@ namespace ScpiUtils
                     // Each part gets the header path of the parts before it, so "SOUR:VOLT 1;CURR
                     // 2" yields ":SOUR:VOLT 1" and ":SOUR:CURR 2".
                     list.Add(prefix + ":" + simpleCommand);
-                    if (simpleCommand.Contains(":"))
+                    var header = simpleCommand.Trim().Split(' ')[0];
+                    if (header.Contains(":"))
                     {
-                        prefix += ":" + simpleCommand.Substring(0, simpleCommand.LastIndexOf(':'));
+                        prefix += ":" + header.Substring(0, header.LastIndexOf(':'));
                     }
                 }
             }
@@ -140,9 +141,9 @@ namespace ScpiUtils
             foreach (var subcommand in command.Split())
             {
                 var cmd = (string)subcommand;
-                // p is the path up to and including the last colon; while it extends the previous
-                // path, the part is shortened and chained with ";".
-                var p = cmd.ToString().Substring(0, cmd.LastIndexOf(':') + 1);
+                // p is the path up to and including the header's last colon; while it extends the
+                // previous path, the part is shortened and chained with ";".
+                var p = cmd.ToString().Substring(0, cmd.Split(' ')[0].LastIndexOf(':') + 1);
                 if (p.StartsWith(prefix))
                 {
                     msg.Add(cmd.Remove(0, prefix.Length));

@@ -438,7 +438,7 @@ namespace TdcGUI
         }
 
         /// <summary>
-        /// The minimum is the input delay minimum; the maximum comes from OutputDataModel and
+        /// The minimum is the input delay minimum; the maximum is the input delay maximum and
         /// depends on whether safe delays are on.
         /// </summary>
         private void SetChannelDelayMinMax(SettingsDataModel settings, int channel)
@@ -446,7 +446,7 @@ namespace TdcGUI
             TimeTextBox delayTextBox = MainWin.grid_Channels.FindName(string.Format("numericTextBox_delayCh{0}", channel)) as TimeTextBox;
             // Set min time depending on channel min/max
             delayTextBox.MinTime.SetTime(InputDataModel.DelayMin);
-            delayTextBox.MaxTime.SetTime(settings.SafeDelays.Value ? OutputDataModel.DelaySafeMax : OutputDataModel.DelayMax);
+            delayTextBox.MaxTime.SetTime(settings.SafeDelays.Value ? InputDataModel.DelaySafeMax : InputDataModel.DelayMax);
         }
 
         /// <summary>

@@ -169,19 +169,22 @@ namespace TdcGUI
             MainWin.numericTextBox_coincidenceWindow.Time.SetTime(MainWin.MainWinDataModel.CoincidenceCountersData.CoinicidenceWindow);
             MainWin.numericTextBox_coincidenceWindow.MinTime.SetTime(MainWin.MainWinDataModel.CoincidenceCountersData.COINCIDENCE_WINDOW_MIN);
             MainWin.numericTextBox_coincidenceWindow.MaxTime.SetTime(MainWin.MainWinDataModel.CoincidenceCountersData.COINCIDENCE_WINDOW_MAX);
-            // These handlers are added each time UpdateLayout runs, so repeated calls attach the
-            // same handler more than once.
+            // These handlers are removed before they are added, so repeated calls attach each one
+            // only once.
+            MainWin.numericTextBox_coincidenceWindow.Time.TimeValueChanged -= CoincidenceWindow_TimeValueChanged;
             MainWin.numericTextBox_coincidenceWindow.Time.TimeValueChanged += CoincidenceWindow_TimeValueChanged;
 
             MainWin.comboBox_integrationWindowUnit.SelectedIndex = UtilFunctions.SearchComboBoxByTag(MainWin.comboBox_integrationWindowUnit, MainWin.MainWinDataModel.CoincidenceCountersData.IntegrationWindow.TimeUnit.GetDescription());
             MainWin.numericTextBox_integrationWindow.Time.SetTime(MainWin.MainWinDataModel.CoincidenceCountersData.IntegrationWindow);
             MainWin.numericTextBox_integrationWindow.MinTime.SetTime(MainWin.MainWinDataModel.CoincidenceCountersData.INTERGRATION_WINDOW_MIN);
             MainWin.numericTextBox_integrationWindow.MaxTime.SetTime(MainWin.MainWinDataModel.CoincidenceCountersData.INTERGRATION_WINDOW_MAX);
+            MainWin.numericTextBox_integrationWindow.Time.TimeValueChanged -= IntegrationWindow_TimeValueChanged;
             MainWin.numericTextBox_integrationWindow.Time.TimeValueChanged += IntegrationWindow_TimeValueChanged;
 
             // The range must be set before Value, so that the model value is checked against 1 to
             // 1000.
             MainWin.numericTextBox_countersHistorySize.Range = new Range<long>(1, 1000);
+            MainWin.numericTextBox_countersHistorySize.ValueChanged -= NumericTextBox_countersHistorySize_ValueChanged;
             MainWin.numericTextBox_countersHistorySize.ValueChanged += NumericTextBox_countersHistorySize_ValueChanged;
             MainWin.numericTextBox_countersHistorySize.Value = MainWin.MainWinDataModel.CoincidenceCountersData.CountersSubHistorySize.Value;
 

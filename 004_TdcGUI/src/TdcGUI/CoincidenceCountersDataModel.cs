@@ -270,10 +270,10 @@ namespace TdcGUI
             get { return countersSubHistorySize; }
             set
             {
-                // Values outside 0..COUNTERS_SUB_HISTORY_SIZE_MAX are dropped silently and leave
-                // the old size in place. A null value fails both comparisons, so it is dropped
-                // too.
-                if (value >= 0 && value <= COUNTERS_SUB_HISTORY_SIZE_MAX)
+                // Values outside COUNTERS_SUB_HISTORY_SIZE_MIN..COUNTERS_SUB_HISTORY_SIZE_MAX are
+                // dropped silently and leave the old size in place. A null value fails both
+                // comparisons, so it is dropped too.
+                if (value >= COUNTERS_SUB_HISTORY_SIZE_MIN && value <= COUNTERS_SUB_HISTORY_SIZE_MAX)
                 {
                     countersSubHistorySize = value;
                     UpdateChartHisto();

@@ -27,13 +27,16 @@ namespace TdcGUI
         {
             // Popping must happen under the collector lock so no counters arrive between reading
             // and removing them.
-            DataCollector.LockData(Lockable.All, LockMode.Lock);
+            try
+            {
+                DataCollector.LockData(Lockable.All, LockMode.Lock);
 
-            graphDataModel.AppendNewCounters(DataCollector.PopCounters());
-
-            // Unlock is not in a finally block, so an exception while appending leaves the
-            // collector locked.
-            DataCollector.LockData(Lockable.All, LockMode.Unlock);
+                graphDataModel.AppendNewCounters(DataCollector.PopCounters());
+            }
+            finally
+            {
+                DataCollector.LockData(Lockable.All, LockMode.Unlock);
+            }
         }
 
         public override MainWinDataModel MainWindowDataModel

@@ -23,58 +23,67 @@ namespace TdcGUI
 
         public override void RefreshGraphsFromData()
         {
-            DataCollector.LockData(Lockable.All, LockMode.Lock);
-
-            // At least one center value is required; with zero, reading the last center below goes
-            // out of range.
-            int numbers_of_histogram_values = DataCollector.CenterValues.Length;
-
-            // Holds bin edges rather than centers: one more than the bin count. E.g. centers 10
-            // and 30 with half width 10 give edges 0, 20, 40.
-            double[] centerValues_received = new double[numbers_of_histogram_values + 1];
-
+            double[] centerValues_received;
             // Four histograms are read, Histograms[1] to Histograms[4]; index 0 is not used here.
             List<List<long>> histos = new List<List<long>>(4);
-            double binHalfWidth = histoDataModel.BinWidth.TimeValueToPicoseconds() / 2;
-
-            for (int i = 0; i < numbers_of_histogram_values; i++)
+            // The try/finally keeps the collector from staying locked when there are no center
+            // values yet or a histogram is malformed.
+            try
             {
-                centerValues_received[i] = DataCollector.CenterValues[i] - binHalfWidth;
-            }
+                DataCollector.LockData(Lockable.All, LockMode.Lock);
 
-            centerValues_received[numbers_of_histogram_values] = DataCollector.CenterValues[numbers_of_histogram_values - 1] + binHalfWidth;
-            for (int i = 0; i < histos.Capacity; i++)
+                // At least one center value is required; with zero, reading the last center below goes
+                // out of range.
+                int numbers_of_histogram_values = DataCollector.CenterValues.Length;
+
+                // Holds bin edges rather than centers: one more than the bin count. E.g. centers 10
+                // and 30 with half width 10 give edges 0, 20, 40.
+                centerValues_received = new double[numbers_of_histogram_values + 1];
+
+                double binHalfWidth = histoDataModel.BinWidth.TimeValueToPicoseconds() / 2;
+
+                for (int i = 0; i < numbers_of_histogram_values; i++)
+                {
+                    centerValues_received[i] = DataCollector.CenterValues[i] - binHalfWidth;
+                }
+
+                centerValues_received[numbers_of_histogram_values] = DataCollector.CenterValues[numbers_of_histogram_values - 1] + binHalfWidth;
+                for (int i = 0; i < histos.Capacity; i++)
+                {
+                    histos.Add(new List<long>());
+                    List<long> histos_received = DataCollector.Histograms[i + 1] ?? new List<long>();
+                    // Short or missing histograms are padded with zeros so every series has one value
+                    // per bin.
+                    if(histos_received.Count < numbers_of_histogram_values)
+                        histos_received.AddRange(System.Linq.Enumerable.Repeat(0L, numbers_of_histogram_values - histos_received.Count));
+
+                    if (i % 2 == 0)
+                    {
+                        for (int j = 0; j < numbers_of_histogram_values; j++)
+                        {
+                            histos[i].Add(histos_received[j]);
+                        }
+                        // The last value is repeated so the series length matches the edge count for
+                        // step-style drawing.
+                        histos[i].Add(histos_received[numbers_of_histogram_values - 1]);
+                    }
+                    else
+                    {
+                        // The odd histogram is stored reversed so that, after the axis is mirrored
+                        // below, its first bin sits nearest zero.
+                        for (int j = numbers_of_histogram_values - 1; j >= 0; j--)
+                        {
+                            histos[i].Add(histos_received[j]);
+                        }
+                        histos[i].Add(histos_received[0]);
+                    }
+                }
+
+            }
+            finally
             {
-                histos.Add(new List<long>());
-                List<long> histos_received = DataCollector.Histograms[i + 1] ?? new List<long>();
-                // Short or missing histograms are padded with zeros so every series has one value
-                // per bin.
-                if(histos_received.Count < numbers_of_histogram_values)
-                    histos_received.AddRange(System.Linq.Enumerable.Repeat(0L, numbers_of_histogram_values - histos_received.Count));
-
-                if (i % 2 == 0)
-                {
-                    for (int j = 0; j < numbers_of_histogram_values; j++)
-                    {
-                        histos[i].Add(histos_received[j]);
-                    }
-                    // The last value is repeated so the series length matches the edge count for
-                    // step-style drawing.
-                    histos[i].Add(histos_received[numbers_of_histogram_values - 1]);
-                }
-                else
-                {
-                    // The odd histogram is stored reversed so that, after the axis is mirrored
-                    // below, its first bin sits nearest zero.
-                    for (int j = numbers_of_histogram_values - 1; j >= 0; j--)
-                    {
-                        histos[i].Add(histos_received[j]);
-                    }
-                    histos[i].Add(histos_received[0]);
-                }
+                DataCollector.LockData(Lockable.All, LockMode.Unlock);
             }
-
-            DataCollector.LockData(Lockable.All, LockMode.Unlock);
             double[] centerValues = HistogramDataModel.ChangeChartDataCenters_FromTimeUnitToOtherUnit(centerValues_received, TimeUnit.PicoSec, graphDataModel.UnitOnX);
 
             List<double> centerValuesLeft = new List<double>(centerValues.Length);

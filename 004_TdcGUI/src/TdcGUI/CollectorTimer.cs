@@ -33,10 +33,11 @@ namespace TdcGUI
 
         public void Start()
         {
-            IsRunning = true;
             // Each start creates a new thread; Stop only clears the flag, and the loop ends after
-            // the current Acquire returns.
+            // the current Acquire returns. A loop whose thread was replaced by a later start ends
+            // too, after its current Acquire, so a quick Stop and Start never keeps two loops.
             thread = new Thread(Run);
+            IsRunning = true;
             thread.Start();
             logger.Trace("Started");
         }
@@ -59,7 +60,7 @@ namespace TdcGUI
 
         public void Run()
         {
-            while (IsRunning)
+            while (IsRunning && thread == Thread.CurrentThread)
             {
                 try
                 {

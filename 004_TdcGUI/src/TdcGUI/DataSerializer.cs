@@ -15,8 +15,9 @@ namespace TdcGUI
             TdcGUIApp application = System.Windows.Application.Current as TdcGUIApp;
 
             // With no path given, the per-user configuration file is used. FileMode.Create
-            // truncates any existing file.
-            FileStream file = new FileStream(string.IsNullOrEmpty(fullPath) ? application.UserConfigManager.GetUserConfigFullPath() : fullPath, FileMode.Create,
+            // truncates any existing file. The stream is disposed on leaving, also when
+            // serializing throws.
+            using FileStream file = new FileStream(string.IsNullOrEmpty(fullPath) ? application.UserConfigManager.GetUserConfigFullPath() : fullPath, FileMode.Create,
                 FileAccess.Write);
 
             // The order here is the format: the settings come first and the main window model
@@ -29,7 +30,6 @@ namespace TdcGUI
 
             // Serialization Staff
             BinaryFormatter bf = new BinaryFormatter();
-            // If serializing throws, the stream is not closed.
             bf.Serialize(file, data);
             file.Close();
         }
@@ -44,10 +44,10 @@ namespace TdcGUI
             BinaryFormatter bf = new BinaryFormatter();
             // The binder limits which types the file may create during deserialization.
             bf.Binder = new ConfigSerializationBinder();
-            FileStream file = new FileStream(data_file_name, FileMode.Open, FileAccess.Read);
+            using FileStream file = new FileStream(data_file_name, FileMode.Open, FileAccess.Read);
 
             // An empty file raises an IOException instead of a serialization error; the stream
-            // stays open on this path.
+            // is disposed on this path too.
             if (file.Length == 0)
             {
                 throw new IOException("configuration file is empty");

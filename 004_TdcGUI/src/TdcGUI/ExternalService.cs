@@ -145,10 +145,10 @@ namespace TdcGUI
             string processName = GetProcessName();
             logger.Trace("Checking whether " + processName + " is running");
 
-            // Matching is by substring, so a name like "srv" also matches "srv2".
+            // Matching is by the whole name, as Stop kills by it, so "srv" does not match "srv2".
             foreach (var process in Process.GetProcesses())
             {
-                if (process.ProcessName.Contains(processName))
+                if (process.ProcessName == processName)
                 {
                     return true;
                 }

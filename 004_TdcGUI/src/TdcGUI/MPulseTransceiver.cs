@@ -80,7 +80,7 @@ namespace TdcGUI {
 			}
 
 			EventHandler.TriggerEvent("GUI_Gen_Period", new Dictionary<string, string>() {
-				{ "$blockNumber", Number.ToString() },
+				{ "$blockNumber", InternalTriggerNumber.ToString() },
 				{ "$value", this.Model.Period.TimeValueToPicoseconds().ToString() }
 			});
 		}
@@ -105,8 +105,8 @@ namespace TdcGUI {
 			});
 		}
 		/// <summary>
-		/// This uses the same GUI_Gen_Period event as PushPeriod, so whichever of the two is sent
-		/// last sets the block's period.
+		/// This uses the same GUI_Gen_Period event as PushPeriod, which sets the period of the
+		/// internal trigger block N + 4 instead.
 		/// </summary>
 		public void PushPulsePeriod() {
 			if (!IsActive || !CommandsAreLicensed) {

@@ -308,11 +308,12 @@ namespace TdcGUI
             logger.Info("Application regularly started");
             if (!connectionSuccess)
             {
-                // Centres the settings window over the main window. For example, a main window
-                // 1200 wide and a settings window 400 wide give Left = 400.
-                application.SettingsWindow.Left = (MainWin.Width - application.SettingsWindow.ActualWidth) / 2;
-                application.SettingsWindow.Top = (MainWin.Height - application.SettingsWindow.ActualHeight) / 2;
+                // Centres the settings window over the main window once shown, when its size is
+                // known. For example, a main window at Left 100 and 1200 wide and a settings
+                // window 400 wide give Left = 500.
                 application.SettingsWindow.Show();
+                application.SettingsWindow.Left = MainWin.Left + (MainWin.Width - application.SettingsWindow.ActualWidth) / 2;
+                application.SettingsWindow.Top = MainWin.Top + (MainWin.Height - application.SettingsWindow.ActualHeight) / 2;
             }
         }
 

@@ -78,7 +78,7 @@ namespace TdcGUI
                     throw new TdcGUIException("TimestampsFormat must have a value different from TimestampsFormat.Null before usign this method",
                         TdcGUIExcTag.NullEnum);
                 default:
-                    throw new NotImplementedException("Unknown timestamps format: " + dataLinkTimestampsFormat);
+                    throw new NotImplementedException("Unknown timestamps format: " + SavingOptionsDataModel.TimestampsFormat);
             }
 
             // Backslashes in the path and id are doubled so the quoted DataLink arguments keep

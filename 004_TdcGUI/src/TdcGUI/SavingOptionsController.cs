@@ -361,18 +361,19 @@ namespace TdcGUI
 		}
 		private void SelectCurrentDirectory()
 		{
-			var dialog = new FolderBrowserDialog
+			using var dialog = new FolderBrowserDialog
 			{
 				ShowNewFolderButton = true,
 				RootFolder = System.Environment.SpecialFolder.Desktop,
 				SelectedPath = MainWin.MainWinDataModel.SavingOptionsData.SavingDirectory,
 				Description = "Directory where your histograms and raw timestamps are saved.",
 			};
-			dialog.ShowDialog();
+			var shown = dialog.ShowDialog();
 
 			var dialogResult = dialog.SelectedPath;
-			// An empty path means no folder was chosen, and the current directory is kept.
-			if (!String.IsNullOrEmpty(dialogResult))
+			// A cancelled dialog or an empty path means no folder was chosen, and the current
+			// directory is kept.
+			if (shown == DialogResult.OK && !String.IsNullOrEmpty(dialogResult))
 			{
 				ChangeSavingDirectory(dialogResult);
 				MainWin.textbox_currentDirectory.Text = dialogResult;

@@ -24,7 +24,7 @@ namespace TdcGUI
             sb.AppendLine($"[HistogramSaveMode: {HistogramSaveMode }]");
             sb.AppendLine($"[TimestampsSaveMode: {TimestampsSaveMode }]");
             sb.AppendLine($"[SaveFormat: {TimestampsFormat }]");
-            sb.AppendLine($"[SaveTimestamps: {AreTimestampsSaved.Value } SaveHistograms: {AreHistogramsSaved.Value}]");
+            sb.AppendLine($"[SaveTimestamps: {AreTimestampsSaved.NullableStructToString() } SaveHistograms: {AreHistogramsSaved.NullableStructToString()}]");
             sb.Append("---------------------");
             return sb.ToString();
         }

@@ -52,13 +52,11 @@ namespace TdcGUI
                     return;
                 }
 
-                // Dictionary.Add throws on a duplicate key, so two hosts sharing a display name or
-                // an address end in the catch block with the tables only partly filled and no
-                // change event raised.
+                // A display name or an address answered twice keeps its last answer.
                 foreach (var result in results)
                 {
-                    IpFromDeviceName.Add(result.DisplayName, result.IPAddress);
-                    DeviceNameFromIp.Add(result.IPAddress, result.DisplayName);
+                    IpFromDeviceName[result.DisplayName] = result.IPAddress;
+                    DeviceNameFromIp[result.IPAddress] = result.DisplayName;
                 }
 
                 // Raised only after a successful pass, including when zero hosts answered; an

@@ -271,7 +271,7 @@ namespace Util
 		/// <returns>True if there is a device that responds to nameOrAddress </returns>
 		public static bool PingHost(string nameOrAddress, int timeoutMs = 5000)
 		{
-			System.Net.NetworkInformation.Ping pingSender = new System.Net.NetworkInformation.Ping();
+			using System.Net.NetworkInformation.Ping pingSender = new System.Net.NetworkInformation.Ping();
 
 			try
 			{

@@ -35,7 +35,8 @@ namespace Util.AutoComplete_TextBox
         {
             try
             {
-                var xRoot = XElement.Load(Application.GetResourceStream(new Uri(xmlFileName, UriKind.Relative)).Stream);
+                using var stream = Application.GetResourceStream(new Uri(xmlFileName, UriKind.Relative)).Stream;
+                var xRoot = XElement.Load(stream);
                 possibleCommands.Clear();
                 FillCommands("", xRoot.Elements("node"), 0);
             }
@@ -237,8 +238,9 @@ namespace Util.AutoComplete_TextBox
         }
 
         /// <summary>
-        /// Matches case-insensitively by prefix on the number-free forms. The context is stripped
-        /// from each match because the prelude already holds it.
+        /// Matches case-insensitively by prefix on the number-free forms. The context's numbers and
+        /// then the typed ones fill the '#' slots, and the context is stripped from each match
+        /// because the prelude already holds it.
         /// </summary>
         public IEnumerable GetSuggestions(string filter)
         {
@@ -253,7 +255,7 @@ namespace Util.AutoComplete_TextBox
             DiscrimineNumbers(context, out contextNumbers, out context);
             foreach (var str in possibleCommands)
                 if (str.IndexOf(context + filter.Trim(), StringComparison.OrdinalIgnoreCase) == 0)
-                    retList.Add(prelude + FormatCommand(str, partialFilterNumbers).Remove(0, context.Length));
+                    retList.Add(prelude + FormatCommand(str, contextNumbers.Concat(partialFilterNumbers).ToList()).Remove(0, FormatCommand(context, contextNumbers).Length));
             return retList;
         }
     }

@@ -98,7 +98,8 @@ namespace Util.ScpiEventManager
 
         /// <summary>
         /// Replacement repeats until nothing changes, so a parameter value that contains another
-        /// key is expanded as well.
+        /// key is expanded as well; it stops after one pass per parameter, so a value that
+        /// contains its own key is expanded once at each pass and does not grow forever.
         /// </summary>
         public string GetActualCommand(Dictionary<string, string> parameters = null)
         {
@@ -106,11 +107,12 @@ namespace Util.ScpiEventManager
             if (parameters != null)
             {
                 string previousCommand;
+                var passes = 0;
                 do
                 {
                     previousCommand = actualCommand;
                     actualCommand = parameters.Aggregate(actualCommand, (current, parameter) => current.Replace(parameter.Key, parameter.Value));
-                } while (actualCommand != previousCommand);
+                } while (actualCommand != previousCommand && ++passes < parameters.Count);
             }
             return actualCommand;
         }

@@ -85,9 +85,9 @@ namespace Util.ScpiEventManager
         else if (e.GetType() == typeof(ActionSubEvent))
         {
           // The sub-action's Fire(null) gives the nested event id. The same parameters dictionary
-          // is passed down to the nested event.
+          // is passed down to the nested event; an unknown nested id adds nothing.
           var results2 = TriggerEvent(e.Fire(null), args, muteScpiLogger);
-          results.AddRange(results2);
+          results.AddRange(results2 ?? new ArrayList());
           logger.Trace("sub event " + e.Fire(null)+" triggered");
         }
         else if (e.GetType() == typeof(ActionSetParameter))
@@ -158,10 +158,10 @@ namespace Util.ScpiEventManager
     public EventHandler Concat(EventHandler eventHandler)
     {
       var eh = new EventHandler(scpiCommunicator ?? eventHandler.scpiCommunicator);
-      // Same-key entries with different lists make ToDictionary throw. Lists are shared, not
-      // copied, so AddAction on either handler changes the merged one.
+      // An id defined in both keeps this handler's list, as CreateEvent keeps the existing one.
+      // Lists are shared, not copied, so AddAction on either handler changes the merged one.
       eh.eventList = eventList.
-        Union(eventHandler.eventList).
+        Union(eventHandler.eventList.Where(x => !eventList.ContainsKey(x.Key))).
         ToDictionary(x => x.Key, x => x.Value);
 
       return eh;
