@@ -253,9 +253,11 @@ namespace Util.AutoComplete_TextBox
             DiscrimineNumbers(partialFilter.ToString(), out partialFilterNumbers, out filter);
             List<string> contextNumbers;
             DiscrimineNumbers(context, out contextNumbers, out context);
+            var numbers = contextNumbers.Concat(partialFilterNumbers).ToList();
+            var typedContextLength = FormatCommand(context, contextNumbers).Length;
             foreach (var str in possibleCommands)
                 if (str.IndexOf(context + filter.Trim(), StringComparison.OrdinalIgnoreCase) == 0)
-                    retList.Add(prelude + FormatCommand(str, contextNumbers.Concat(partialFilterNumbers).ToList()).Remove(0, FormatCommand(context, contextNumbers).Length));
+                    retList.Add(prelude + FormatCommand(str, numbers).Remove(0, typedContextLength));
             return retList;
         }
     }
