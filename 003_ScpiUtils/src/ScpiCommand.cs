@@ -20,7 +20,7 @@ namespace ScpiUtils
             // Line breaks, with any blank lines and a leading colon after them, become ";:" so a
             // multi-line input reads as a sequence; Trim then drops leading and trailing
             // separators.
-            command = Trim((BlankLinePattern.Replace(command, ";:")));
+            command = Trim(BlankLinePattern.Replace(command, ";:"));
             // Any character above 0x7F makes the whole command invalid; an empty string passes.
             if (!ValidCommandPattern.IsMatch(command))
             {
@@ -36,8 +36,8 @@ namespace ScpiUtils
             }
             else
             {
-                var sp = command.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-                switch (sp.Length)
+                var words = command.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                switch (words.Length)
                 {
                     // Whitespace-only input leaves Name and Argument null and Type at its default,
                     // Getter.
@@ -52,15 +52,15 @@ namespace ScpiUtils
                     // spaces, so "VOLT  1,  2" gives "1, 2".
                     default:
                         {
-                            var spl = new List<string>(sp);
-                            spl.RemoveAt(0);
-                            Argument = string.Join(" ", spl);
+                            var arguments = new List<string>(words);
+                            arguments.RemoveAt(0);
+                            Argument = string.Join(" ", arguments);
                             break;
                         }
                 }
                 // Only the trailing "?" marks a getter; "MEAS?" gives Name "MEAS" and Type Getter.
-                Name = sp[0].TrimEnd("?".ToCharArray());
-                Type = sp[0].EndsWith("?") ? ScpiCommandType.Getter : ScpiCommandType.Setter;
+                Name = words[0].TrimEnd("?".ToCharArray());
+                Type = words[0].EndsWith("?") ? ScpiCommandType.Getter : ScpiCommandType.Setter;
             }
             this.command = command;
         }
@@ -136,27 +136,27 @@ namespace ScpiUtils
         public static ScpiCommand Reduce(ScpiCommand command)
         {
             string prefix = "";
-            var msg = new List<string>();
+            var group = new List<string>();
             var list = new List<ScpiCommand>();
             foreach (var subcommand in command.Split())
             {
                 var cmd = (string)subcommand;
-                // p is the path up to and including the header's last colon; while it extends the
+                // The path runs up to and including the header's last colon; while it extends the
                 // previous path, the part is shortened and chained with ";".
-                var p = cmd.ToString().Substring(0, cmd.Split(' ')[0].LastIndexOf(':') + 1);
-                if (p.StartsWith(prefix))
+                var path = cmd.Substring(0, cmd.Split(' ')[0].LastIndexOf(':') + 1);
+                if (path.StartsWith(prefix))
                 {
-                    msg.Add(cmd.Remove(0, prefix.Length));
+                    group.Add(cmd.Remove(0, prefix.Length));
                 }
                 else
                 {
                     // A changed path starts a new group; the first group may be empty.
-                    list.Add(string.Join(";", msg));
-                    msg = new List<string> { cmd };
+                    list.Add(string.Join(";", group));
+                    group = new List<string> { cmd };
                 }
-                prefix = p;
+                prefix = path;
             }
-            list.Add(string.Join(";", msg));
+            list.Add(string.Join(";", group));
             return Join(list.ToArray());
         }
 
