@@ -194,23 +194,21 @@ namespace NIGraph
             // count are dropped, so shrinking from 5 to 2 keeps Data[0] and Data[1].
             set
             {
-                int i = value;
-
-                if (i > this.PlotCount)
+                if (value > this.PlotCount)
                 {
                     // Add plot(s)
-                    for (int j = this.PlotCount; j < i; j++)
+                    for (int j = this.PlotCount; j < value; j++)
                         this.AddPlot("", Brushes.Black);
                 }
 
                 // Remove plot(s)
-                else if (i < this.PlotCount)
-                    this.Graph.Plots.RemoveRange(i, (this.PlotCount - i));
+                else if (value < this.PlotCount)
+                    this.Graph.Plots.RemoveRange(value, (this.PlotCount - value));
 
                 // This runs on growth too, but only when Data holds more entries than the
                 // requested count.
-                if (i < this.graph.Data.Count)
-                    this.graph.Data.RemoveRange(i, (this.graph.Data.Count - i));
+                if (value < this.graph.Data.Count)
+                    this.graph.Data.RemoveRange(value, (this.graph.Data.Count - value));
             }
         }
 
@@ -304,7 +302,7 @@ namespace NIGraph
             this.toggleButton_pan.Unchecked += ToggleButton_pan_Unchecked;
             this.toggleButton_Zoom.Checked += ToggleButton_Zoom_Checked;
             this.toggleButton_Zoom.Unchecked += ToggleButton_Zoom_Unchecked;
-            this.graph.MouseWheel += Graph_histograms_MouseWheel;
+            this.graph.MouseWheel += Graph_MouseWheel;
         }
 
         private void MenuItem_showLegend_Click(object sender, RoutedEventArgs e)
@@ -317,7 +315,7 @@ namespace NIGraph
             });
         }
 
-        private void Graph_histograms_MouseWheel(object sender, MouseWheelEventArgs e)
+        private void Graph_MouseWheel(object sender, MouseWheelEventArgs e)
         {
             CallEvent(() => 
             {
