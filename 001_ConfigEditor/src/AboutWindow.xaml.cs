@@ -39,10 +39,10 @@ namespace ConfigEditor
             object[] attributes = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyCompanyAttribute), true);
             if (attributes.Length > 0)
             {
-                AssemblyCompanyAttribute titleAttribute = (AssemblyCompanyAttribute)attributes[0];
+                AssemblyCompanyAttribute companyAttribute = (AssemblyCompanyAttribute)attributes[0];
                 // The company name is appended to whatever text the label already holds, not
                 // written over it.
-                label_bramevioCopyright.Content = label_bramevioCopyright.Content?.ToString() + titleAttribute.Company;
+                label_bramevioCopyright.Content = label_bramevioCopyright.Content?.ToString() + companyAttribute.Company;
             }
             var appName = Assembly.GetExecutingAssembly().GetName();
             label_applicationVersion.Content = string.Format("Version {0}", appName.Version);

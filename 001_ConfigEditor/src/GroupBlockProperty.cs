@@ -50,17 +50,17 @@ namespace ConfigEditor
 
 		public override string Write(Func<string, string> writter)
 		{
-			var options = group.Select(block => block.Write(writter).TrimEnd());
+			var replies = group.Select(block => block.Write(writter).TrimEnd());
 
-			return string.Join("\n", options);
+			return string.Join("\n", replies);
 		}
 
 		public override string Read(Func<string, string> reader)
 		{
-			var options = group.Select(block => block.Read(reader)).ToList();
+			var values = group.Select(block => block.Read(reader)).ToList();
 
-			string reference = options[0];
-			if (options.All(a => a == reference))
+			string reference = values[0];
+			if (values.All(a => a == reference))
 			{
 				return reference;
 			}

@@ -105,9 +105,9 @@ namespace ConfigEditor
             {
                 UpdateTitle(true);
 
-                string versionCommand = scpiCommunicator.SendCommand("*IDN?");
+                string idnReply = scpiCommunicator.SendCommand("*IDN?");
                 string message;
-                if (!VersionChecker.IsVersionValid(versionCommand, out message))
+                if (!VersionChecker.IsVersionValid(idnReply, out message))
                 {
                     MessageBox.Show(message, "Incompatible version", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 }
