@@ -127,7 +127,7 @@ namespace ConfigEditor
                 {
                     ID = dataModel.Name,
                     NodeOffsetX = 1,
-                    NodeOffsetY = 0.5,
+                    NodeOffsetY = BLOCK_PORT_RATIO,
                     Constraints = PortConstraints.Draw | PortConstraints.ConnectDraw,
                     Shape = portSahpe,
                     ShapeStyle = portStyle

@@ -40,7 +40,7 @@ namespace ConfigEditor
             // existing entries and relies on RemoveUnknownProperties to drop stale ones.
             properties = new Dictionary<string, BlockProperty>();
             var registeredProperties = new List<string>();
-            RegisterStateCommands(properties, registeredProperties, commands.Abbreviate().Split()); ;
+            RegisterStateCommands(properties, registeredProperties, commands.Abbreviate().Split());
             RemoveUnknownProperties(properties, registeredProperties);
             BlocksProperties = GroupPropertiesByBlocks(properties);
         }

@@ -48,7 +48,7 @@ namespace ConfigEditor {
       ((SelectorViewModel)this.diagram.SelectedItems).SelectorConstraints = (SelectorConstraints)1;
     }
 
-    private void MainWindow_ViewPortChangedEvent(object sender, Syncfusion.UI.Xaml.Diagram.ChangeEventArgs<object, Syncfusion.UI.Xaml.Diagram.ScrollChanged> args) {
+    private void Diagram_ViewPortChangedEvent(object sender, Syncfusion.UI.Xaml.Diagram.ChangeEventArgs<object, Syncfusion.UI.Xaml.Diagram.ScrollChanged> args) {
       // Any viewport resize refits the page, so the diagram keeps filling the control.
       if (args.OldValue.ViewPort.Height != args.NewValue.ViewPort.Height ||
         args.OldValue.ViewPort.Width != args.NewValue.ViewPort.Width) {
@@ -58,13 +58,12 @@ namespace ConfigEditor {
         // On a zoom change, MinZoom is raised to the larger of the width and height ratios. This
         // keeps the page from being zoomed out beyond what fills the viewport.
         if (args.NewValue.CurrentZoom != args.OldValue.CurrentZoom) {
-          var zoom = 1;
           var pagebounds = args.NewValue.PageBounds;
           var viewPort = args.NewValue.ViewPort;
           // For example, a 800x600 viewport over 1600x900 page bounds gives zoomX 0.5 and zoomY
           // 0.667. MinZoom becomes 0.667, the larger ratio.
-          var zoomX = viewPort.Width / (pagebounds.Width / zoom);
-          var zoomY = viewPort.Height / (pagebounds.Height / zoom);
+          var zoomX = viewPort.Width / pagebounds.Width;
+          var zoomY = viewPort.Height / pagebounds.Height;
           if (zoomX > zoomY) {
             this.diagram.ScrollSettings.MinZoom = zoomX;
           } else {
@@ -128,7 +127,7 @@ namespace ConfigEditor {
               // A link's target comes from the first property whose name starts with the
               // abbreviated link command. If there is no such property, or its value is null, the
               // link ends up with a null target.
-              var linkProperty = blockProperties.FirstOrDefault(property => property.Name.StartsWith((string)ScpiCommand.Abbreviate((ScpiCommand)link.Command)));
+              var linkProperty = blockProperties.FirstOrDefault(property => property.Name.StartsWith(ScpiCommand.Abbreviate(link.Command)));
               BlockDataModel targetBlock = null;
               if (linkProperty != null && linkProperty.Value != null) {
                 // A value naming an unknown block still gets a standalone BlockDataModel as
@@ -159,7 +158,7 @@ namespace ConfigEditor {
         foreach (var blockProperties in BlocksProperties.Values) {
           foreach (var property in blockProperties) {
             if (property.Type == BlockPropertyType.ReadWrite) {
-              state += ScpiCommand.Abbreviate((ScpiCommand)(property.Name + " " + property.Value));
+              state += ScpiCommand.Abbreviate(property.Name + " " + property.Value);
             }
           }
         }
@@ -184,7 +183,6 @@ namespace ConfigEditor {
 
     private static void DisabledBlocksOpacityChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
       var configView = (ConfigurationView)d;
-      var info = configView.diagram.Info;
 
       // Only blocks currently disabled take the new opacity. Enabled blocks stay at 1.
       configView.disabledBlocks.ForEach(block => block.Opacity = configView.DisabledBlocksOpacity);
@@ -216,7 +214,7 @@ namespace ConfigEditor {
 
         // the following is needed so that it always zooms to fit even if
         // zooming out by other means or panning after zoom to fit is performed
-        info.ViewPortChangedEvent += configView.MainWindow_ViewPortChangedEvent;
+        info.ViewPortChangedEvent += configView.Diagram_ViewPortChangedEvent;
 
         configView.ZoomToFit();
       } else {
@@ -224,7 +222,7 @@ namespace ConfigEditor {
         // handler so resizes stop refitting.
         configView.diagram.ScrollSettings.MinZoom = 0.3;
         configView.diagram.Constraints |= GraphConstraints.ContentZoom;
-        info.ViewPortChangedEvent -= configView.MainWindow_ViewPortChangedEvent;
+        info.ViewPortChangedEvent -= configView.Diagram_ViewPortChangedEvent;
       }
     }
 
