@@ -94,11 +94,10 @@ namespace TdcGUI
                 return;
 
             ComboBox comboBox = sender as ComboBox;
-            // Finds which coincidence, and which of its two combo boxes, raised the event.
-            var rItem = coincidencesSignals_comboBoxes
+            // Finds which coincidence raised the event.
+            var comboBoxPair = coincidencesSignals_comboBoxes
             .First(comboBox_stops => comboBox_stops.Contains(comboBox));
-            int iCoincidence = coincidencesSignals_comboBoxes.IndexOf(rItem);
-            int iComboBox = rItem.IndexOf(comboBox);
+            int iCoincidence = coincidencesSignals_comboBoxes.IndexOf(comboBoxPair);
 
             comboBox.Foreground = (comboBox.SelectedItem as Label).Foreground;
 
@@ -234,14 +233,14 @@ namespace TdcGUI
             for (int i = 0; i < plotCoincidence_checkboxes.Count; i++)
             {
                 var plot = MainWin.niGraph_coincidenceHistogram.Graph.Plots[i];
-                var count = MainWin.MainWinDataModel.CoincidenceHistogramData.GetCoincidences()[i].IsDisplayed.Value;
+                var isDisplayed = MainWin.MainWinDataModel.CoincidenceHistogramData.GetCoincidences()[i].IsDisplayed.Value;
 
                 // Hidden plots here use Hidden, whereas the checkbox handler uses Collapsed.
-                plot.Visibility = count ? Visibility.Visible : Visibility.Hidden;
+                plot.Visibility = isDisplayed ? Visibility.Visible : Visibility.Hidden;
 
                 UpdateCoincidenceLegendLabel(i);
                 (plot.Renderer as LinePlotRenderer).Stroke = plotCoincidence_checkboxes[i].Foreground;
-                plotCoincidence_checkboxes[i].IsChecked = count;
+                plotCoincidence_checkboxes[i].IsChecked = isDisplayed;
             }
 
             MainWin.comboBox_CoincidenceUnitOnX.SelectedIndex = MainWin.comboBox_CoincidenceUnitOnX

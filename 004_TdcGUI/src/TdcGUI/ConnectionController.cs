@@ -45,7 +45,7 @@ namespace TdcGUI
         /// Must be called before any connection change is reported; it subscribes to
         /// ConnectionChanged on the given manager.
         /// </summary>
-        public void SetMainWinAndScpiCommunicatorAndConnectionManager(MainWinTdc_Class mainWin, ConnectionManager connectionManager)
+        public void SetMainWinAndConnectionManager(MainWinTdc_Class mainWin, ConnectionManager connectionManager)
         {
             this.mainWin = mainWin;
             this.connectionManager = connectionManager;

@@ -317,11 +317,11 @@ namespace TdcGUI
             var range = NIGraph.XAxisRange;
             double new_min, new_max, new_pos;
             // find new cursor pos
-            new_min = range.Maximum;
-            new_max = range.Minimum;
-            // The midpoint of the visible X range is the same whichever bound is added first. For
-            // example, an axis of 0..100 gives a position of 50.
-            new_pos = (new_max + new_min) / 2.0;
+            new_max = range.Maximum;
+            new_min = range.Minimum;
+            // The cursor goes to the midpoint of the visible X range. For example, an axis of
+            // 0..100 gives a position of 50.
+            new_pos = (new_min + new_max) / 2.0;
 
             // if Log10 is on, we need to change scale
             if (NIGraph.DataModel.UseLog10OnAxisX)
@@ -596,16 +596,16 @@ namespace TdcGUI
                 IsActive = false;
 
                 histogramDataModel = value;
-                foreach (var chart in cursorsComponents)
+                foreach (var components in cursorsComponents)
                 {
-                    chart.ComboBox_histogram.Items.Clear();
+                    components.ComboBox_histogram.Items.Clear();
 
                     // Items are numbered from 1 to ChartCount, and each needs a Brush_GraphN
                     // resource. The tag carries the same number that later selects ChartHisto[N -
                     // 1].
                     for (int i = 1; i <= histogramDataModel.ChartCount; i++)
                     {
-                        chart.ComboBox_histogram.Items.Add(new Label()
+                        components.ComboBox_histogram.Items.Add(new Label()
                         {
                             Content = i.ToString(),
                             Tag = i.ToString(),

@@ -64,7 +64,7 @@ namespace TdcGUI
         #endregion Fields of MainWin
 
         #region Lazy Members
-        private Dictionary<PulsePatternType, GenericGeneratorDataModel> pulsePatternPeriod;
+        private Dictionary<PulsePatternType, GenericGeneratorDataModel> pulsePatternData;
         private Dictionary<PulsePatternType, IBaseTransceiver> pulsePatternTransiver;
         private List<KeyValuePair<EdgeType, RadioButton>> edgeRadioButtons;
         #endregion Lazy Members
@@ -508,7 +508,7 @@ namespace TdcGUI
             }
 
             // Lazy members won't probably be initialized but let's be safe
-            pulsePatternPeriod = null;
+            pulsePatternData = null;
             pulsePatternTransiver = null;
         }
 
@@ -864,16 +864,16 @@ namespace TdcGUI
         {
             get
             {
-                if (pulsePatternPeriod == null)
+                if (pulsePatternData == null)
                 {
-                    pulsePatternPeriod = new Dictionary<PulsePatternType, GenericGeneratorDataModel>()
+                    pulsePatternData = new Dictionary<PulsePatternType, GenericGeneratorDataModel>()
                     {
                         { PulsePatternType.CLOCK, GeneratorModel.Clock },
                         { PulsePatternType.SPULSE, GeneratorModel.Spulse },
                         { PulsePatternType.MPULSE, GeneratorModel.Mpulse }
                     };
                 }
-                return pulsePatternPeriod;
+                return pulsePatternData;
             }
         }
 
@@ -905,14 +905,14 @@ namespace TdcGUI
             get
             {
                 List<SourceType> sources = new List<SourceType>();
-                foreach (KeyValuePair<SourceType, int> tmp in sourceIndexs)
+                foreach (KeyValuePair<SourceType, int> sourceIndex in sourceIndexs)
                 {
                     // A source is offered while disconnected, or when the input transceiver with
                     // that index has licensed commands. Index 0 is the Start source.
-                    IBaseTransceiver inputTransceiver = MainWin.MainWinTransceiver.InputTransceivers[tmp.Value];
+                    IBaseTransceiver inputTransceiver = MainWin.MainWinTransceiver.InputTransceivers[sourceIndex.Value];
                     if (!application.ConnectionManager.IsConnected || inputTransceiver.CommandsAreLicensed)
                     {
-                        sources.Add(tmp.Key);
+                        sources.Add(sourceIndex.Key);
                     }
                 }
                 return sources;

@@ -7,7 +7,7 @@ namespace TdcGUI
     internal abstract class HistogramAcquisitonState : IAcquisitionState
     {
         protected RawAcquisitionTransceiver rawTransceiver;
-        private List<InputTransceiver> inputTransceiver;
+        private List<InputTransceiver> inputTransceivers;
         protected HistogramAcquisitionStateTransceiver histoTransceiver;
         private DataCollector dataCollector;
         private MainWinTdc_Class mainWindow;
@@ -20,7 +20,7 @@ namespace TdcGUI
         public virtual void Setup()
         {
             // Every input channel receives an integration time of 1000 during setup.
-            inputTransceiver.ForEach(channel => channel.PushIntegrationTime(1000));
+            inputTransceivers.ForEach(channel => channel.PushIntegrationTime(1000));
         }
 
         public virtual void Start()
@@ -113,13 +113,13 @@ namespace TdcGUI
                 {
                     var status = rawTransceiver.PullAcquisitionStatus(timestampsChannel);
                     // A null status counts as finished for this channel.
-                    var getInactivity = status != null && status.Inactivity > InactivityTimeout;
+                    var inactivityTimedOut = status != null && status.Inactivity > InactivityTimeout;
                     // A channel holds up completion only while it has no acquisitions, no errors
                     // and has not passed the inactivity timeout.
                     if (status != null 
                         && status.AcquisitionsCount <= 0 
                         && status.Errors.Length == 0 
-                        && !getInactivity)
+                        && !inactivityTimedOut)
                     {
                         return false;
                     }
@@ -140,7 +140,7 @@ namespace TdcGUI
                 mainWindow = value;
                 rawTransceiver =
                     mainWindow.MainWinTransceiver.RawAcquisitionTransceiver;
-                inputTransceiver =
+                inputTransceivers =
                     mainWindow.MainWinTransceiver.InputTransceivers.Values.ToList<InputTransceiver>();
             }
         }

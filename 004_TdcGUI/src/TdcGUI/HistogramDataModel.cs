@@ -175,10 +175,10 @@ namespace TdcGUI
             {
                 // The count is adjusted to match by removing charts from the end or adding empty
                 // ones; the same value changes nothing.
-                int abs = Math.Abs(value - ChartCount);
+                int countDifference = Math.Abs(value - ChartCount);
                 if (value < ChartCount)
                 {
-                    for (int i = 0; i < abs; i++)
+                    for (int i = 0; i < countDifference; i++)
                     {
                         // The last charts are removed first, so lower indexes keep their data.
                         ChartHisto.RemoveAt(ChartHisto.Count - 1);
@@ -186,7 +186,7 @@ namespace TdcGUI
                 }
                 else if (value > ChartCount)
                 {
-                    for (int i = 0; i < abs; i++)
+                    for (int i = 0; i < countDifference; i++)
                     {
                         ChartHisto.Add(new ChartCollection<double, long>(HistogramDataModel.GRAPH_CAPACITY));
                     }

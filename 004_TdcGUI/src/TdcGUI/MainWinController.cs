@@ -52,7 +52,7 @@ namespace TdcGUI
         
         /// <summary>
         /// Looks up the currently selected graph tab in the tab table. It throws if called before
-        /// SetMainWinAndScpiCommunicatorAndConnectionManager has built the table, or if the
+        /// SetMainWinAndConnectionManager has built the table, or if the
         /// selected tab is not one of the three graph tabs.
         /// </summary>
         public AcquisitionContextState CurrentTabState
@@ -119,11 +119,11 @@ namespace TdcGUI
         /// subscribes the handlers and builds the tab table they depend on. A second call would
         /// subscribe every handler again.
         /// </summary>
-        public void SetMainWinAndScpiCommunicatorAndConnectionManager(MainWinTdc_Class mainWin, ConnectionManager connectionManager)
+        public void SetMainWinAndConnectionManager(MainWinTdc_Class mainWin, ConnectionManager connectionManager)
         {
             MainWin = mainWin;
 
-            ConnectionController.SetMainWinAndScpiCommunicatorAndConnectionManager(mainWin, connectionManager);
+            ConnectionController.SetMainWinAndConnectionManager(mainWin, connectionManager);
             ChannelConfigController.MainWin = mainWin;
             HistogramSettingsController.MainWin = mainWin;
             SavingOptionController.MainWin = mainWin;

@@ -47,7 +47,7 @@ namespace TdcGUI
 				MainWindow = this
 			};
 			MainWinController = new MainWinController();
-			MainWinController.SetMainWinAndScpiCommunicatorAndConnectionManager(this, application.ConnectionManager);
+			MainWinController.SetMainWinAndConnectionManager(this, application.ConnectionManager);
 
 			// Create console and log tab
 
@@ -176,7 +176,7 @@ namespace TdcGUI
 				// Check for hardware licensing
 				LicenseChecker.CheckLicensing();
 
-				// [S] Runs calibration check as hardware is connected.
+				// Runs calibration check as hardware is connected.
 				CalibrationChecker.CheckCalibration();
 				UpdateNlogTargetFilenames();
 

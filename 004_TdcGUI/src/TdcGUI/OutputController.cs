@@ -408,12 +408,12 @@ namespace TdcGUI
 		{
 			// The warning is shown only when a pulse is actually produced, whether chosen by the
 			// user or forced by the source.
-			var outputPulseWidth = OutputModel.IsOutputPulseEnabled.Value || OutputModel.IsOutputPulseForced.Value;
+			var isPulseProduced = OutputModel.IsOutputPulseEnabled.Value || OutputModel.IsOutputPulseForced.Value;
 			// Below 400 ps counts as very short; for example 350 ps shows the warning and 400 ps
 			// hides it.
 			var showWarning = OutputModel.OutputPulseWidth.TimeValueToPicoseconds() < 400;
 			warning_shortOutputPulseWidth.Visibility =
-				outputPulseWidth && showWarning ? Visibility.Visible : Visibility.Collapsed;
+				isPulseProduced && showWarning ? Visibility.Visible : Visibility.Collapsed;
 		}
 
 		/// <summary>

@@ -368,15 +368,15 @@ namespace TdcGUI
 				SelectedPath = MainWin.MainWinDataModel.SavingOptionsData.SavingDirectory,
 				Description = "Directory where your histograms and raw timestamps are saved.",
 			};
-			var shown = dialog.ShowDialog();
+			var dialogResult = dialog.ShowDialog();
 
-			var dialogResult = dialog.SelectedPath;
+			var selectedPath = dialog.SelectedPath;
 			// A cancelled dialog or an empty path means no folder was chosen, and the current
 			// directory is kept.
-			if (shown == DialogResult.OK && !String.IsNullOrEmpty(dialogResult))
+			if (dialogResult == DialogResult.OK && !String.IsNullOrEmpty(selectedPath))
 			{
-				ChangeSavingDirectory(dialogResult);
-				MainWin.textbox_currentDirectory.Text = dialogResult;
+				ChangeSavingDirectory(selectedPath);
+				MainWin.textbox_currentDirectory.Text = selectedPath;
 				MainWin.textbox_currentDirectory.ScrollToHorizontalOffset(int.MaxValue);
 			}
 		}

@@ -38,9 +38,9 @@ namespace TdcGUI
         {
             // A TimeSpan tick is 100 ns, so one millisecond is 10^4 ticks: 100 ms becomes
             // 1,000,000 ticks.
-            var microsec = Convert.ToInt64(millisec * Math.Pow(10, 4));
-            Interval = TimeSpan.FromTicks(microsec);
-            logger.Trace($"Setted timer to {microsec} ticks");
+            var ticks = Convert.ToInt64(millisec * Math.Pow(10, 4));
+            Interval = TimeSpan.FromTicks(ticks);
+            logger.Trace($"Setted timer to {ticks} ticks");
         }
 
         public void RestartIfEnabled()

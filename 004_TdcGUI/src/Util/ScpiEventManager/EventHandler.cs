@@ -86,8 +86,8 @@ namespace Util.ScpiEventManager
         {
           // The sub-action's Fire(null) gives the nested event id. The same parameters dictionary
           // is passed down to the nested event; an unknown nested id adds nothing.
-          var results2 = TriggerEvent(e.Fire(null), args, muteScpiLogger);
-          results.AddRange(results2 ?? new ArrayList());
+          var subEventResults = TriggerEvent(e.Fire(null), args, muteScpiLogger);
+          results.AddRange(subEventResults ?? new ArrayList());
           logger.Trace("sub event " + e.Fire(null)+" triggered");
         }
         else if (e.GetType() == typeof(ActionSetParameter))
@@ -112,9 +112,9 @@ namespace Util.ScpiEventManager
 		{
 			ScpiCommand commands = "";
 
-			eventsNames.SafeForEach(evts =>
+			eventsNames.SafeForEach(eventName =>
 			{
-				commands += EventCommands(evts, args);
+				commands += EventCommands(eventName, args);
 			});
 
       var result = new HashSet<string>();
