@@ -16,10 +16,6 @@ namespace TdcGUI
     /// </summary>
     public class CoincidenceCounterController : IBaseController
     {
-        /// <summary>
-        /// Both CoincidenceCounterController comments must be in English, in the manner of the
-        /// files' own summaries, covering the guard flag, ordering and index rules.
-        /// </summary>
         private readonly Logger logger;
 
         private Dictionary<Counter, CheckBox> plotCoincidence_checkboxes;
@@ -35,7 +31,7 @@ namespace TdcGUI
         /// <summary>
         /// Erzeugt einen Controller für die Coincidence-Diagramme.
         /// </summary>
-        public CoincidenceCounterController() : base()
+        public CoincidenceCounterController()
         {
             logger = LogManager.GetCurrentClassLogger();
             application = Application.Current as TdcGUIApp;
@@ -183,7 +179,7 @@ namespace TdcGUI
 
             // The range must be set before Value, so that the model value is checked against 1 to
             // 1000.
-            MainWin.numericTextBox_countersHistorySize.Range = new Range<long>(1, 1000);
+            MainWin.numericTextBox_countersHistorySize.Range = new Range<long>(CoincidenceCountersDataModel.COUNTERS_SUB_HISTORY_SIZE_MIN, CoincidenceCountersDataModel.COUNTERS_SUB_HISTORY_SIZE_MAX);
             MainWin.numericTextBox_countersHistorySize.ValueChanged -= NumericTextBox_countersHistorySize_ValueChanged;
             MainWin.numericTextBox_countersHistorySize.ValueChanged += NumericTextBox_countersHistorySize_ValueChanged;
             MainWin.numericTextBox_countersHistorySize.Value = MainWin.MainWinDataModel.CoincidenceCountersData.CountersSubHistorySize.Value;

@@ -258,7 +258,7 @@ namespace TdcGUI {
                 case HistogramSetting.DesiredMax:
                     if (changedSetting == setting) {
                         // don't allow more than 16384 bins
-                        var maxAllowedMax = min + (16384 * width);
+                        var maxAllowedMax = min + (HistogramSettingsDataModel.MAX_BIN_COUNT * width);
                         var maxTime = new TimeDouble(changedSettingValue, TimeUnit.PicoSec);
                         MainWin.numericTextBox_histoDesiredMax.Time.SetTime(TimeDouble.Min(maxTime, maxAllowedMax));
                         // Feeds back the clamped max, so later settings in the list are computed
@@ -273,7 +273,7 @@ namespace TdcGUI {
                     if (changedSetting == setting) {
                         // The smallest width that covers min..max in 16384 bins. The box coerces
                         // upward, so the result is not rounded below the resolution grid.
-                        var minWidth = (max - min) / 16384;
+                        var minWidth = (max - min) / HistogramSettingsDataModel.MAX_BIN_COUNT;
                         var changedSettingTime = new TimeDouble(changedSettingValue, TimeUnit.PicoSec);
                         DoActionWithOtherTimeCoercionMode(MainWin.numericTextBox_histoBinWidth, TimeCoercionMode.ToUpper, textbox => {
                             textbox.Time.SetTime(TimeDouble.Max(changedSettingTime, minWidth));
@@ -299,7 +299,7 @@ namespace TdcGUI {
 
                     // Bins needed to reach max, clamped to 1..16384. Example: (1000 ps - 0) / 300
                     // ps = 3.33, rounded up to 4 bins.
-                    long numberOfBins = Math.Min(16384, Math.Max(1, (long)Math.Ceiling((max - min) / width)));
+                    long numberOfBins = Math.Min(HistogramSettingsDataModel.MAX_BIN_COUNT, Math.Max(HistogramSettingsDataModel.MIN_BIN_COUNT, (long)Math.Ceiling((max - min) / width)));
                     // this is necessary to not change the count when restoring in RestoreSettings
                     if (changedSetting != HistogramSetting.DesiredMax || max <= min + numberOfBins * width)
                         MainWin.numericTextBox_histoCount.Value = numberOfBins;

@@ -16,7 +16,7 @@ namespace TdcGUI
         /// <summary>
         /// 1 ms times 16384 bins gives 16.384 s.
         /// </summary>
-        public static TimeDouble MAX_MAX { get; private set; } = MAX_BIN_WIDTH * 16384;
+        public static TimeDouble MAX_MAX { get; private set; } = MAX_BIN_WIDTH * MAX_BIN_COUNT;
         public static TimeDouble MIN_MIN { get; private set; } = new TimeDouble(0, TimeUnit.PicoSec);
 
         public static TimeDouble MIN_MAX { get; private set; } = new TimeDouble(1, TimeUnit.MilliSec);
@@ -45,13 +45,13 @@ namespace TdcGUI
             RefreshTime = RefreshTime.Null;
             ResolutionBinWidth = new TimeDouble();
 
-            TimeDouble resolution1 = new TimeDouble(100, TimeUnit.PicoSec);
-            TimeDouble resolution2 = new TimeDouble(1, TimeUnit.PicoSec);
+            TimeDouble lowResolution = new TimeDouble(100, TimeUnit.PicoSec);
+            TimeDouble highResolution = new TimeDouble(1, TimeUnit.PicoSec);
 
             Resolutions = new Dictionary<ResolutionMode, TimeDouble>()
             {
-                { ResolutionMode.LOW,  resolution1 },
-                { ResolutionMode.HIGH,  resolution2  }
+                { ResolutionMode.LOW,  lowResolution },
+                { ResolutionMode.HIGH,  highResolution  }
             };
 
             // Editing the active mode's resolution refreshes ResolutionBinWidth. Edits to the
@@ -106,28 +106,28 @@ namespace TdcGUI
             // The bin count is derived as range divided by width, which gives 10000 with the
             // defaults. This relies on ResolutionBinWidth already being set, because both Max and
             // the width come from it.
-            SetMinMaxWidth(defaultMin, defaultMax, defaultWidth, (int)(((defaultMax - defaultMin) / defaultWidth)));
+            SetMinMaxWidth(defaultMin, defaultMax, defaultWidth, (int)((defaultMax - defaultMin) / defaultWidth));
             SetRefreshTime(RefreshTime.ZeroPointOneSecond);
 
         }
         //=========================================================================
         public override String ToString()
         {
-            var tmp = new StringBuilder();
-            tmp.AppendLine("---HistogramSettings::---");
-            tmp.AppendLine($"[Min: {Min}]");
-            tmp.AppendLine($"[Max: {Max}]");
-            tmp.AppendLine($"[BinWidth: {BinWidth}]");
-            tmp.AppendLine($"[BinCount: {UtilFunctions.NullableStructToString(BinCount)}]");
-            tmp.AppendLine($"[RefreshTime: {RefreshTime}]");
-            tmp.Append("-------------------------");
-            return tmp.ToString();
+            var builder = new StringBuilder();
+            builder.AppendLine("---HistogramSettings::---");
+            builder.AppendLine($"[Min: {Min}]");
+            builder.AppendLine($"[Max: {Max}]");
+            builder.AppendLine($"[BinWidth: {BinWidth}]");
+            builder.AppendLine($"[BinCount: {UtilFunctions.NullableStructToString(BinCount)}]");
+            builder.AppendLine($"[RefreshTime: {RefreshTime}]");
+            builder.Append("-------------------------");
+            return builder.ToString();
         }
 
         //========================================================================================= 
-        public void SetRefreshTime(RefreshTime RefreshTime)
+        public void SetRefreshTime(RefreshTime refreshTime)
         {
-            this.RefreshTime = RefreshTime;
+            this.RefreshTime = refreshTime;
             // Listeners are notified on every call, even when the value is unchanged.
             RefreshTimeChanged?.Invoke(this, EventArgs.Empty);
         }
