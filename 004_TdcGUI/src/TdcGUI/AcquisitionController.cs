@@ -85,8 +85,7 @@ namespace TdcGUI
             return;
          }
          // Time changes are ignored while an acquisition is running.
-         bool timerWasEnabled = MainWin.AcquTimer.IsEnabled;
-         if (timerWasEnabled)
+         if (MainWin.AcquTimer.IsEnabled)
          {
             return;
          }

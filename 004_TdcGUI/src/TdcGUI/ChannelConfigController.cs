@@ -310,16 +310,6 @@ namespace TdcGUI
 
             foreach (var model in MainWin.MainWinDataModel.ChannelConfigData.Channels)
             {
-                var switch_chanEnable = MainWin.grid_Channels.FindName(string.Format("switch_enablCh{0}", model.Number)) as Switch;
-
-                var bindingIsEnabled = new Binding("Value");
-                bindingIsEnabled.Source = switch_chanEnable;
-
-                var threshold = MainWin.grid_Channels.FindName(string.Format("numericTextBox_thresholdCh{0}", model.Number)) as NumericTextBoxDouble;
-                var radiobtnRising = MainWin.grid_Channels.FindName(string.Format("radiobtn_risingCh{0}", model.Number)) as RadioButton;
-                var radiobtnFalling = MainWin.grid_Channels.FindName(string.Format("radiobtn_fallingCh{0}", model.Number)) as RadioButton;
-
-
                 // Apply changes in the data model to the GUI elements.
                 model.EdgeChanged += OnEdgeChanged;
                 model.ThresholdChanged += OnThresholdChanged;

@@ -208,7 +208,7 @@ namespace TdcGUI
 
                 var lastTime = subHistory[subHistory.Count - 1].Key;
 
-                for (int j = 0, k = subHistory.Count - 1; j < subHistory.Count; j++, k--)
+                for (int j = 0; j < subHistory.Count; j++)
                 {
                     // Times are shifted so the newest point is at 0 and older points are negative.
                     // Example: last 25, point 18 plots at -7.

@@ -165,14 +165,14 @@ namespace TdcGUI
         /// <summary>
         /// Should be called after every sequence.
         /// </summary>
-        public void RunRoundCoincidenceCountCollecting(Stopwatch stopWatch = default)
+        public void RunRoundCoincidenceCountCollecting(Stopwatch stopWatch = null)
         {
             try
             {
                 LockData(Lockable.All, LockMode.Lock);
                 stopWatch = stopWatch ?? defaultStopWatch;
-                CoincidenceCountersAcquisitionStateTransceiver transceiver = 
-                    (application.MainTdcWindow.MainWinTransceiver.CoincidenceCountersAcquisitionTransceiver);
+                CoincidenceCountersAcquisitionStateTransceiver transceiver =
+                    application.MainTdcWindow.MainWinTransceiver.CoincidenceCountersAcquisitionTransceiver;
                 foreach (Counter counter in Enum.GetValues(typeof(Counter)))
                 {
                     // Time is read once per counter, so counters from the same round can carry

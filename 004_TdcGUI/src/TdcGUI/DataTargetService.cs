@@ -111,7 +111,7 @@ namespace TdcGUI
         {
             // The log configuration path must match the target path used in
             // CopyToServiceConfigFilePath.
-            return "" + $" --folder \"{Environment.GetFolderPath(Environment.SpecialFolder.Personal)}\"" +
+            return $" --folder \"{Environment.GetFolderPath(Environment.SpecialFolder.Personal)}\"" +
                    $" --logconf \"{Path.Combine(userConfigManager.UserConfigFolderPath, "ScpiClient", "DataLinkTargetService.log.conf")}\"";
         }
         

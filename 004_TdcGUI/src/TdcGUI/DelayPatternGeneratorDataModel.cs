@@ -75,8 +75,7 @@ namespace TdcGUI
         /// </summary>
         public void SetDefaultValues()
         {
-            // Outputs are reset before generators; neither reset depends on the other in the code
-            // shown.
+            // Outputs are reset before generators; neither reset depends on the other.
             Outputs.ForEach(o => o.SetDefaultValues());
             Generators.ForEach(g => g.SetDefaultValues());
         }
@@ -87,7 +86,7 @@ namespace TdcGUI
         /// <returns>int Value of enabled outputs  </returns>
         public int GetEnabledOutputs()
         {
-            int tmp = 0;
+            int enabledOutputsMask = 0;
             for (int i = 0; i < Outputs.Count; i++)
             {
                 // A null IsEnabled counts as disabled.
@@ -95,11 +94,11 @@ namespace TdcGUI
                 {
                     // Output i sets bit i; for example, outputs 0 and 1 enabled give 1 + 2 = 3,
                     // and all four give 15.
-                    tmp += (int) Math.Pow(2, (double) i);
+                    enabledOutputsMask += (int) Math.Pow(2, i);
                 }
             }
 
-            return tmp;
+            return enabledOutputsMask;
         }
     }
 }

@@ -93,7 +93,7 @@ namespace TdcGUI
             if (!IsActive || !CommandsAreLicensed)
                 return;
             // The acquisition time is cut to whole picoseconds.
-            EventHandler.TriggerEvent("GUI_Acqu_Time", new Dictionary<string, string> { { "$value", ((long)(AcquisitionDataModel.AcquisitionTime.TimeValueToPicoseconds())).ToString() } });
+            EventHandler.TriggerEvent("GUI_Acqu_Time", new Dictionary<string, string> { { "$value", ((long)AcquisitionDataModel.AcquisitionTime.TimeValueToPicoseconds()).ToString() } });
         }
 
         public void PushBaseConfig()

@@ -20,7 +20,7 @@ namespace TdcGUI
             // Returns null when inactive, unlicensed, or when the reply is not a List<long>.
             if (!IsActive || !CommandsAreLicensed)
                 return null;
-            return EventHandler.TriggerEvent("GUI_getDataHisto", new Dictionary<string, string> { { EventsDescription.ParamBlockNumber, (number).ToString() } }, true)[0] as List<long>;
+            return EventHandler.TriggerEvent("GUI_getDataHisto", new Dictionary<string, string> { { EventsDescription.ParamBlockNumber, number.ToString() } }, true)[0] as List<long>;
         }
 
         public void PushClear()

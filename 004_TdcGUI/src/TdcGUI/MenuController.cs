@@ -1,4 +1,3 @@
-using NLog;
 using System.IO;
 using System.Windows;
 
@@ -183,7 +182,7 @@ namespace TdcGUI
         /// </summary>
         private void MenuItem_newWindow_Click(object sender, RoutedEventArgs e)
         {
-            ExternalService.Start(System.Environment.ProcessPath, "", (Logger)null, false);
+            ExternalService.Start(System.Environment.ProcessPath, "", null, false);
         }
 
         private void AddEvents()

@@ -38,8 +38,7 @@ namespace Util.ScpiEventManager
                 return "error";
             var actualCommand = GetActualCommand(parameters);
             logger.Trace("Sending : " + actualCommand);
-            var retValue = com.SendCommand(actualCommand, muteScpiLogger);
-            return retValue;
+            return com.SendCommand(actualCommand, muteScpiLogger);
         }
 
         /// <summary>

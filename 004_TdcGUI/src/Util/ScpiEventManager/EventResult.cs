@@ -30,17 +30,15 @@ namespace Util.ScpiEventManager
 		/// Success is true only if both results succeed. Reason takes the first non-null value. A
 		/// tag present in both results makes ToDictionary throw.
 		/// </summary>
-		public EventResult Concat(EventResult er2)
+		public EventResult Concat(EventResult other)
 		{
-			var eventResult = new EventResult()
+			return new EventResult()
 			{
-				Success = this.Success ? er2.Success : this.Success,
-				Reason = this.Reason ?? er2.Reason,
-				TagResults = this.TagResults.Concat(er2.TagResults).ToDictionary(x => x.Key, x => x.Value),
-				ActionResponses = this.ActionResponses.Concat(er2.ActionResponses).ToList(),
+				Success = this.Success ? other.Success : this.Success,
+				Reason = this.Reason ?? other.Reason,
+				TagResults = this.TagResults.Concat(other.TagResults).ToDictionary(x => x.Key, x => x.Value),
+				ActionResponses = this.ActionResponses.Concat(other.ActionResponses).ToList(),
 			};
-
-			return eventResult;
 		}
 	}
 }
