@@ -68,7 +68,7 @@ namespace TdcGUI
         public void SetDefaultValues()
         {
             // Only channels 0 and 1 start enabled.
-            IsEnabled = Number.Equals(0) || Number.Equals(1) ? true : false;
+            IsEnabled = Number.Equals(0) || Number.Equals(1);
             Threshold = 1000;
             Edge = EdgeType.RISING;
             Delay.SetTime(0, TimeUnit.PicoSec, TimeUnit.PicoSec);
