@@ -66,7 +66,7 @@ namespace TdcGUI
             Outputs.ForEach(o => o.HandleLicensing());
 
             // The outputs box is licensed only when every output and every generator is licensed.
-            var outputIsLicensed = Outputs.TrueForAll(channel => channel.IsLicensed) && Generators.TrueForAll(generator => generator.IsLicensed);
+            var outputIsLicensed = Outputs.TrueForAll(channel => channel.IsLicensed) && Generators.TrueForAll(channel => channel.IsLicensed);
             IsLicensedHelper.SetIsLicensed(MainWin.licBox_Outputs, outputIsLicensed);
 
             foreach (var generator in Generators)
